@@ -1,0 +1,1274 @@
+namespace GServer
+{
+    using System;
+    using System.Collections.Generic;
+    
+    /// <summary>
+    /// A command that sets a shared file: its name, its content and the ClientID that goes with it.
+    /// The struct holds its own handler delegate, so handlers live on the particular copy they were
+    /// added to.
+    /// </summary>
+    public struct ComSharedSetFile : IGCommand
+    {
+        
+        private IGConnection cl;
+
+        private _ComSharedSetFileEvent onCommand;
+
+        public string FileName;
+
+        public byte[] FileData;
+
+        public UIN ClientID;
+
+        public static string Commandname
+        {
+            get
+            {
+                return "ComSharedSetFile";
+            }
+        }
+
+        public static UIN Commandid
+        {
+            get
+            {
+                // The id is parsed from text on every read. It must stay equal on both ends and
+                // distinct from every other command id.
+                return UIN.LoadFromString("55AB05D63A400002");
+            }
+        }
+
+        public UIN CommandID
+        {
+            get
+            {
+                return Commandid;
+            }
+        }
+
+        /// <summary>
+        /// The target id travels with the message in both wire forms and is restored by Decode.
+        /// </summary>
+        public UIN CommandToID { get; set; }
+
+        public string CommandName
+        {
+            get
+            {
+                return Commandname;
+            }
+        }
+
+        public IGConnection Client
+        {
+            get
+            {
+                return cl;
+            }
+            set
+            {
+                cl = value;
+            }
+        }
+
+        public override string ToString()
+        {
+            return Commandname;
+        }
+
+        /// <summary>
+        /// Values come out in the same order as GetFieldNameList, so the two arrays can be zipped
+        /// by index.
+        /// </summary>
+        public string[] GetFieldValueList(string trueValue, string falseValue)
+        {
+            return new string[] {
+                GConvert.ObjectToString(FileName, trueValue, falseValue),
+                GConvert.ObjectToString(FileData, trueValue, falseValue),
+                GConvert.ObjectToString(ClientID, trueValue, falseValue)};
+        }
+
+        public string[] GetFieldNameList()
+        {
+            return new string[] {
+                "FileName",
+                "FileData",
+                "ClientID"};
+        }
+
+        /// <summary>
+        /// Fields are taken by position in GetFieldNameList order. An array shorter than three
+        /// gives an all-default command, and any extra entries are ignored.
+        /// </summary>
+        public IGCommand FillCommand(string[] fieldList)
+        {
+            if ((fieldList.Length >= 3))
+            {
+                ComSharedSetFile X = default(ComSharedSetFile);
+                X.FileName = GConvert.StringToObject<string>(fieldList[0]);
+                X.FileData = GConvert.StringToObject<byte[]>(fieldList[1]);
+                X.ClientID = GConvert.StringToObject<UIN>(fieldList[2]);
+                return X;
+            }
+            else
+            {
+                return default(ComSharedSetFile);
+            }
+        }
+
+        /// <summary>
+        /// Keys are looked up in lower case only, so the dictionary must hold lower-case keys. A
+        /// key that is missing leaves that field at its default, and an empty dictionary returns an
+        /// all-default command.
+        /// </summary>
+        public IGCommand FillCommand(Dictionary<string, string> dic)
+        {
+            ComSharedSetFile X = default(ComSharedSetFile);
+            if ((dic.Count > 0))
+            {
+                if (dic.ContainsKey("FileName".ToLower()))
+                {
+                    X.FileName = GConvert.StringToObject<string>(dic["FileName".ToLower()]);
+                }
+
+                if (dic.ContainsKey("FileData".ToLower()))
+                {
+                    X.FileData = GConvert.StringToObject<byte[]>(dic["FileData".ToLower()]);
+                }
+
+                if (dic.ContainsKey("ClientID".ToLower()))
+                {
+                    X.ClientID = GConvert.StringToObject<UIN>(dic["ClientID".ToLower()]);
+                }
+
+            }
+
+            return X;
+        }
+
+        /// <summary>
+        /// Decodes only when a handler is attached, so a message nobody listens for costs no
+        /// parsing. The decoded copy gets the connection it came from before handlers see it. Any
+        /// exception from decoding or from a handler is logged through GError and never rethrown,
+        /// so one bad message does not stop the caller's receive loop.
+        /// </summary>
+        public void Execute(IGConnection client, byte[] data)
+        {
+            try
+            {
+                if ((onCommand != null))
+                {
+                    ComSharedSetFile Commandsegs = Decode(data);
+                    Commandsegs.cl = client;
+                    onCommand(Commandsegs);
+                }
+            }
+
+            catch (Exception ex)
+            {
+                GError.AddError(("ComSharedSetFile.Execute " + ex.Message));
+            }
+        }
+
+        public void Execute(IGCommand com)
+        {
+            try
+            {
+                if (((onCommand != null)
+                            && (com is ComSharedSetFile)))
+                {
+                    onCommand(((ComSharedSetFile)(com)));
+                }
+            }
+
+            catch (Exception ex)
+            {
+                GError.AddError(("ComSharedSetFile.Execute(IGCommand) " + ex.Message));
+            }
+        }
+
+        public void ClearEvents()
+        {
+            onCommand = null;
+        }
+
+        /// <summary>
+        /// Registers a default instance and name for this id once, so the dispatcher can find the
+        /// type. Later calls see the existing key and do nothing.
+        /// </summary>
+        private static void addCommand()
+        {
+            if ((GCommands.ComList.ContainsKey(Commandid) == false))
+            {
+                GCommands.AddCommand(Commandid, default(ComSharedSetFile));
+                GCommands.AddCommandName(Commandid, "ComSharedSetFile");
+            }
+        }
+
+        /// <summary>
+        /// Registration must happen before the handler is added, so the id is always known when a
+        /// message with it arrives.
+        /// </summary>
+        public static void AddEvent(_ComSharedSetFileEvent comEvent, UIN objID)
+        {
+            addCommand();
+            GCommands.Add<ComSharedSetFile, _ComSharedSetFileEvent>(Commandid, comEvent, objID);
+        }
+
+        public static void AddEvent(_ComSharedSetFileEvent comEvent)
+        {
+            addCommand();
+            GCommands.Add(Commandid, comEvent);
+        }
+
+        public static void RemoveEvent(_ComSharedSetFileEvent comEvent, UIN objID)
+        {
+            GCommands.Remove(Commandid, comEvent, objID);
+        }
+
+        public static void RemoveEvent(_ComSharedSetFileEvent comEvent)
+        {
+            GCommands.Remove(Commandid, comEvent);
+        }
+
+        /// <summary>
+        /// This is a struct, so += changes only this copy. A copy taken earlier, such as the one
+        /// stored by addCommand, does not get the handler. Arguments of another delegate type are
+        /// ignored.
+        /// </summary>
+        public void AddEvent<T>(T e)
+        {
+            if ((e is _ComSharedSetFileEvent))
+            {
+                onCommand += ((_ComSharedSetFileEvent)((object)(e)));
+            }
+        }
+
+        public void RemoveEvent<T>(T e)
+        {
+            if ((e is _ComSharedSetFileEvent))
+            {
+                onCommand -= ((_ComSharedSetFileEvent)((object)(e)));
+            }
+        }
+
+        public void RemoveModuleEvents(UIN dmid)
+        {
+            GCommands.RemoveByModule(dmid);
+        }
+
+        /// <summary>
+        /// Records the handler under the module id as well as attaching it, so RemoveModuleEvents
+        /// can later drop all of a module's handlers. The check, the list creation and the append
+        /// share GCommands.ComLocker, so two threads cannot each create a list for the same module.
+        /// </summary>
+        public void AddEvent<T>(UIN dmid, T e)
+        {
+            if ((e is _ComSharedSetFileEvent))
+            {
+                lock (GCommands.ComLocker)
+                {
+                    if ((GCommands.OnCommandList.ContainsKey(dmid) == false))
+                    {
+                        GCommands.OnCommandList[dmid] = new List<GModuleCommandItem> { };
+                    }
+
+                    GCommands.OnCommandList[dmid].Add(new GModuleCommandItem
+                    {
+                        CommandID = this.CommandID,
+                        CommandEvent = e           
+                    });
+
+                    onCommand += ((_ComSharedSetFileEvent)((object)(e)));
+                }
+            }
+        }
+
+        public void RemoveEvent<T>(UIN dmid, T e)
+        {
+        }
+
+        /// <summary>
+        /// The binary layout is the command id first, then the optimized fields in declaration
+        /// order. The receiver uses that id to pick the type before Decode runs.
+        /// </summary>
+        public byte[] Build()
+        {
+            using (GBufferWriter Data = new GBufferWriter())
+            {
+                Data.Write(CommandID);
+                Data.WriteOptimized(CommandToID);
+                Data.WriteOptimized(FileName);
+                Data.WriteOptimized(FileData);
+                Data.WriteOptimized(ClientID);
+                return Data.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// Only WebSocket and Default produce bytes. Any other protocol type returns null, so
+        /// callers must check the result before sending.
+        /// </summary>
+        public byte[] Build(GProtocolType pType)
+        {
+            if ((pType == GProtocolType.WebSocket))
+            {
+                return System.Text.Encoding.UTF8.GetBytes((GWebSocketProtocol.COM_CHAR_FIRST + CommandID) 
+                            + (GWebSocketProtocol.COM_CHAR_VALUE + CommandToID) 
+                            + (GWebSocketProtocol.COM_CHAR_VALUE + GWebSocketProtocol.BuildValue(FileName)) 
+                            + (GWebSocketProtocol.COM_CHAR_VALUE + GWebSocketProtocol.BuildValue(FileData)) 
+                            + (GWebSocketProtocol.COM_CHAR_VALUE + GWebSocketProtocol.BuildValue(ClientID)) 
+                            + GWebSocketProtocol.COM_CHAR_END);
+            }
+            else if ((pType == GProtocolType.Default))
+            {
+                return Build();
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Builds a JSON-like object with lower-case keys, and every value is written as a quoted
+        /// string with inner quotes escaped.
+        /// </summary>
+        public string BuildToString()
+        {
+            string ret = "{";
+            ret = (ret + ("\"filename\":\"" + (FileName.Replace("\"", "\\\"") + "\"")));
+            ret = (ret + ("," + ("\"filedata\":\"" + (FileData.ToString().Replace("\"", "\\\"") + "\""))));
+            ret = (ret + ("," + ("\"clientid\":\"" + (ClientID.ToString().Replace("\"", "\\\"") + "\""))));
+            ret += ("}");
+            return ret;
+        }
+
+        /// <summary>
+        /// Turns a received buffer back into a command. WebSocket text is tried first and anything
+        /// else is read as the binary layout. Both branches must read fields in exactly the order
+        /// Build writes them: CommandID, CommandToID, FileName, FileData, ClientID. Adding or
+        /// reordering a field means changing Build, Build(pType) and both branches here together.
+        /// </summary>
+        public static ComSharedSetFile Decode(byte[] data)
+        {
+            if (GWebSocketProtocol.IsWebSocketProtocolData(data))
+            {
+                string raw = System.Text.Encoding.UTF8.GetString(data);
+                ComSharedSetFile ret = default(ComSharedSetFile);
+                // The first value is this command's own id. It is read only to step past it, since
+                // the type is already known from the dispatch.
+                GWebSocketProtocol.GetNextValue(ref raw);
+                ret.CommandToID = GWebSocketProtocol.GetNextValue(ref raw);
+                ret.FileName = GWebSocketProtocol.GetNextValue(ref raw);
+                // The text form carries the data as a string, so the bytes given to handlers are
+                // the UTF-8 encoding of that field's text, not a separate binary decoding.
+                ret.FileData = System.Text.Encoding.UTF8.GetBytes(GWebSocketProtocol.GetNextValue(ref raw));
+                // The text value is assigned straight to a UIN field, so this relies on UIN
+                // accepting a string.
+                ret.ClientID = GWebSocketProtocol.GetNextValue(ref raw);
+                return ret;
+            }
+
+            using (GBufferReader Data = new GBufferReader(data))
+            {
+                // This skips the leading command id, which Build writes with plain Write and not
+                // WriteOptimized, so it is read with ReadUIN and not ReadOptimizedUIN.
+                Data.ReadUIN();
+				ComSharedSetFile Commandsegs = new ComSharedSetFile();
+				// A decoded command has no connection yet; Execute sets it afterwards.
+				Commandsegs.cl = null;
+                Commandsegs.CommandToID = Data.ReadOptimizedUIN();
+                Commandsegs.FileName = Data.ReadOptimizedString();
+                Commandsegs.FileData = Data.ReadOptimizedBytes();
+                Commandsegs.ClientID = Data.ReadOptimizedUIN();
+
+                return Commandsegs;
+            }
+        }
+    }
+
+    /// <summary>
+    /// A command that names a shared file by FileName alone.
+    /// </summary>
+    public struct ComSharedUpdateFile : IGCommand
+    {
+        
+        private IGConnection cl;
+
+        private _ComSharedUpdateFileEvent onCommand;
+
+        public string FileName;
+
+        public static string Commandname
+        {
+            get
+            {
+                return "ComSharedUpdateFile";
+            }
+        }
+
+        public static UIN Commandid
+        {
+            get
+            {
+                return UIN.LoadFromString("813A055564030064");
+            }
+        }
+
+        public UIN CommandID
+        {
+            get
+            {
+                return Commandid;
+            }
+        }
+
+        public UIN CommandToID { get; set; }
+
+        public string CommandName
+        {
+            get
+            {
+                return Commandname;
+            }
+        }
+
+        public IGConnection Client
+        {
+            get
+            {
+                return cl;
+            }
+            set
+            {
+                cl = value;
+            }
+        }
+
+        public override string ToString()
+        {
+            return Commandname;
+        }
+
+        public string[] GetFieldValueList(string trueValue, string falseValue)
+        {
+            return new string[] {
+                GConvert.ObjectToString(FileName, trueValue, falseValue)};
+        }
+
+        public string[] GetFieldNameList()
+        {
+            return new string[] {
+                "FileName"};
+        }
+
+        public IGCommand FillCommand(string[] fieldList)
+        {
+            if ((fieldList.Length >= 1))
+            {
+                ComSharedUpdateFile X = default(ComSharedUpdateFile);
+                X.FileName = GConvert.StringToObject<string>(fieldList[0]);
+                return X;
+            }
+            else
+            {
+                return default(ComSharedUpdateFile);
+            }
+        }
+
+        /// <summary>
+        /// Looks for the lower-case key "filename". Without it the result is all default.
+        /// </summary>
+        public IGCommand FillCommand(Dictionary<string, string> dic)
+        {
+            ComSharedUpdateFile X = default(ComSharedUpdateFile);
+            if (((dic.Count > 0) 
+                        && dic.ContainsKey("FileName".ToLower())))
+            {
+                X.FileName = GConvert.StringToObject<string>(dic["FileName".ToLower()]);
+            }
+
+            return X;
+        }
+
+        /// <summary>
+        /// Same contract as the other commands: decode only with a handler attached, attach the
+        /// connection, log and swallow failures.
+        /// </summary>
+        public void Execute(IGConnection client, byte[] data)
+        {
+            try
+            {
+                if ((onCommand != null))
+                {
+                    ComSharedUpdateFile Commandsegs = Decode(data);
+                    Commandsegs.cl = client;
+                    onCommand(Commandsegs);
+                }
+            }
+
+            catch (Exception ex)
+            {
+                GError.AddError(("ComSharedUpdateFile.Execute " + ex.Message));
+            }
+        }
+
+        public void Execute(IGCommand com)
+        {
+            try
+            {
+                if (((onCommand != null)
+                            && (com is ComSharedUpdateFile)))
+                {
+                    onCommand(((ComSharedUpdateFile)(com)));
+                }
+            }
+
+            catch (Exception ex)
+            {
+                GError.AddError(("ComSharedUpdateFile.Execute(IGCommand) " + ex.Message));
+            }
+        }
+
+        public void ClearEvents()
+        {
+            onCommand = null;
+        }
+
+        private static void addCommand()
+        {
+            if ((GCommands.ComList.ContainsKey(Commandid) == false))
+            {
+                GCommands.AddCommand(Commandid, default(ComSharedUpdateFile));
+                GCommands.AddCommandName(Commandid, "ComSharedUpdateFile");
+            }
+        }
+
+        public static void AddEvent(_ComSharedUpdateFileEvent comEvent, UIN objID)
+        {
+            addCommand();
+            GCommands.Add<ComSharedUpdateFile, _ComSharedUpdateFileEvent>(Commandid, comEvent, objID);
+        }
+
+        public static void AddEvent(_ComSharedUpdateFileEvent comEvent)
+        {
+            addCommand();
+            GCommands.Add(Commandid, comEvent);
+        }
+
+        public static void RemoveEvent(_ComSharedUpdateFileEvent comEvent, UIN objID)
+        {
+            GCommands.Remove(Commandid, comEvent, objID);
+        }
+
+        public static void RemoveEvent(_ComSharedUpdateFileEvent comEvent)
+        {
+            GCommands.Remove(Commandid, comEvent);
+        }
+
+        public void AddEvent<T>(T e)
+        {
+            if ((e is _ComSharedUpdateFileEvent))
+            {
+                onCommand += ((_ComSharedUpdateFileEvent)((object)(e)));
+            }
+        }
+
+        public void RemoveEvent<T>(T e)
+        {
+            if ((e is _ComSharedUpdateFileEvent))
+            {
+                onCommand -= ((_ComSharedUpdateFileEvent)((object)(e)));
+            }
+        }
+
+        public void RemoveModuleEvents(UIN dmid)
+        {
+            GCommands.RemoveByModule(dmid);
+        }
+
+        public void AddEvent<T>(UIN dmid, T e)
+        {
+            if ((e is _ComSharedUpdateFileEvent))
+            {
+                lock (GCommands.ComLocker)
+                {
+                    if ((GCommands.OnCommandList.ContainsKey(dmid) == false))
+                    {
+                        GCommands.OnCommandList[dmid] = new List<GModuleCommandItem> { };
+                    }
+
+                    GCommands.OnCommandList[dmid].Add(new GModuleCommandItem
+                    {
+                        CommandID = this.CommandID,
+                        CommandEvent = e           
+                    });
+
+                    onCommand += ((_ComSharedUpdateFileEvent)((object)(e)));
+                }
+            }
+        }
+
+        public void RemoveEvent<T>(UIN dmid, T e)
+        {
+        }
+
+        /// <summary>
+        /// The command id is followed by CommandToID and FileName.
+        /// </summary>
+        public byte[] Build()
+        {
+            using (GBufferWriter Data = new GBufferWriter())
+            {
+                Data.Write(CommandID);
+                Data.WriteOptimized(CommandToID);
+                Data.WriteOptimized(FileName);
+                return Data.ToArray();
+            }
+        }
+
+        public byte[] Build(GProtocolType pType)
+        {
+            if ((pType == GProtocolType.WebSocket))
+            {
+                return System.Text.Encoding.UTF8.GetBytes((GWebSocketProtocol.COM_CHAR_FIRST + CommandID) 
+                            + (GWebSocketProtocol.COM_CHAR_VALUE + CommandToID) 
+                            + (GWebSocketProtocol.COM_CHAR_VALUE + GWebSocketProtocol.BuildValue(FileName)) 
+                            + GWebSocketProtocol.COM_CHAR_END);
+            }
+            else if ((pType == GProtocolType.Default))
+            {
+                return Build();
+            }
+
+            return null;
+        }
+
+        public string BuildToString()
+        {
+            string ret = "{";
+            ret = (ret + ("\"filename\":\"" + (FileName.Replace("\"", "\\\"") + "\"")));
+            ret += ("}");
+            return ret;
+        }
+
+        /// <summary>
+        /// The layout is the command id, then CommandToID and FileName. Keep the read order in step
+        /// with Build.
+        /// </summary>
+        public static ComSharedUpdateFile Decode(byte[] data)
+        {
+            if (GWebSocketProtocol.IsWebSocketProtocolData(data))
+            {
+                string raw = System.Text.Encoding.UTF8.GetString(data);
+                ComSharedUpdateFile ret = default(ComSharedUpdateFile);
+                // Skips the command id value.
+                GWebSocketProtocol.GetNextValue(ref raw);
+                ret.CommandToID = GWebSocketProtocol.GetNextValue(ref raw);
+                ret.FileName = GWebSocketProtocol.GetNextValue(ref raw);
+                return ret;
+            }
+
+            using (GBufferReader Data = new GBufferReader(data))
+            {
+                // Skips the command id written by Build.
+                Data.ReadUIN();
+				ComSharedUpdateFile Commandsegs = new ComSharedUpdateFile();
+				Commandsegs.cl = null;
+                Commandsegs.CommandToID = Data.ReadOptimizedUIN();
+                Commandsegs.FileName = Data.ReadOptimizedString();
+
+                return Commandsegs;
+            }
+        }
+    }
+
+    /// <summary>
+    /// A command carrying one integer Ping value.
+    /// </summary>
+    public struct ComSocketPing : IGCommand
+    {
+        
+        private IGConnection cl;
+
+        private _ComSocketPingEvent onCommand;
+
+        public int Ping;
+
+        public static string Commandname
+        {
+            get
+            {
+                return "ComSocketPing";
+            }
+        }
+
+        public static UIN Commandid
+        {
+            get
+            {
+                return UIN.LoadFromString("48ADED9F5483E5A2");
+            }
+        }
+
+        public UIN CommandID
+        {
+            get
+            {
+                return Commandid;
+            }
+        }
+
+        public UIN CommandToID { get; set; }
+
+        public string CommandName
+        {
+            get
+            {
+                return Commandname;
+            }
+        }
+
+        public IGConnection Client
+        {
+            get
+            {
+                return cl;
+            }
+            set
+            {
+                cl = value;
+            }
+        }
+
+        public override string ToString()
+        {
+            return Commandname;
+        }
+
+        public string[] GetFieldValueList(string trueValue, string falseValue)
+        {
+            return new string[] {
+                GConvert.ObjectToString(Ping, trueValue, falseValue)};
+        }
+
+        public string[] GetFieldNameList()
+        {
+            return new string[] {
+                "Ping"};
+        }
+
+        /// <summary>
+        /// A missing entry gives Ping 0, the same value an explicit zero gives, so the two cannot
+        /// be told apart.
+        /// </summary>
+        public IGCommand FillCommand(string[] fieldList)
+        {
+            if ((fieldList.Length >= 1))
+            {
+                ComSocketPing X = default(ComSocketPing);
+                X.Ping = GConvert.StringToObject<int>(fieldList[0]);
+                return X;
+            }
+            else
+            {
+                return default(ComSocketPing);
+            }
+        }
+
+        /// <summary>
+        /// Looks for the key "ping". Without it Ping stays 0.
+        /// </summary>
+        public IGCommand FillCommand(Dictionary<string, string> dic)
+        {
+            ComSocketPing X = default(ComSocketPing);
+            if (((dic.Count > 0) 
+                        && dic.ContainsKey("Ping".ToLower())))
+            {
+                X.Ping = GConvert.StringToObject<int>(dic["Ping".ToLower()]);
+            }
+
+            return X;
+        }
+
+        public void Execute(IGConnection client, byte[] data)
+        {
+            try
+            {
+                if ((onCommand != null))
+                {
+                    ComSocketPing Commandsegs = Decode(data);
+                    Commandsegs.cl = client;
+                    onCommand(Commandsegs);
+                }
+            }
+
+            catch (Exception ex)
+            {
+                GError.AddError(("ComSocketPing.Execute " + ex.Message));
+            }
+        }
+
+        public void Execute(IGCommand com)
+        {
+            try
+            {
+                if (((onCommand != null)
+                            && (com is ComSocketPing)))
+                {
+                    onCommand(((ComSocketPing)(com)));
+                }
+            }
+
+            catch (Exception ex)
+            {
+                GError.AddError(("ComSocketPing.Execute(IGCommand) " + ex.Message));
+            }
+        }
+
+        public void ClearEvents()
+        {
+            onCommand = null;
+        }
+
+        private static void addCommand()
+        {
+            if ((GCommands.ComList.ContainsKey(Commandid) == false))
+            {
+                GCommands.AddCommand(Commandid, default(ComSocketPing));
+                GCommands.AddCommandName(Commandid, "ComSocketPing");
+            }
+        }
+
+        public static void AddEvent(_ComSocketPingEvent comEvent, UIN objID)
+        {
+            addCommand();
+            GCommands.Add<ComSocketPing, _ComSocketPingEvent>(Commandid, comEvent, objID);
+        }
+
+        public static void AddEvent(_ComSocketPingEvent comEvent)
+        {
+            addCommand();
+            GCommands.Add(Commandid, comEvent);
+        }
+
+        public static void RemoveEvent(_ComSocketPingEvent comEvent, UIN objID)
+        {
+            GCommands.Remove(Commandid, comEvent, objID);
+        }
+
+        public static void RemoveEvent(_ComSocketPingEvent comEvent)
+        {
+            GCommands.Remove(Commandid, comEvent);
+        }
+
+        public void AddEvent<T>(T e)
+        {
+            if ((e is _ComSocketPingEvent))
+            {
+                onCommand += ((_ComSocketPingEvent)((object)(e)));
+            }
+        }
+
+        public void RemoveEvent<T>(T e)
+        {
+            if ((e is _ComSocketPingEvent))
+            {
+                onCommand -= ((_ComSocketPingEvent)((object)(e)));
+            }
+        }
+
+        public void RemoveModuleEvents(UIN dmid)
+        {
+            GCommands.RemoveByModule(dmid);
+        }
+
+        public void AddEvent<T>(UIN dmid, T e)
+        {
+            if ((e is _ComSocketPingEvent))
+            {
+                lock (GCommands.ComLocker)
+                {
+                    if ((GCommands.OnCommandList.ContainsKey(dmid) == false))
+                    {
+                        GCommands.OnCommandList[dmid] = new List<GModuleCommandItem> { };
+                    }
+
+                    GCommands.OnCommandList[dmid].Add(new GModuleCommandItem
+                    {
+                        CommandID = this.CommandID,
+                        CommandEvent = e           
+                    });
+
+                    onCommand += ((_ComSocketPingEvent)((object)(e)));
+                }
+            }
+        }
+
+        public void RemoveEvent<T>(UIN dmid, T e)
+        {
+        }
+
+        /// <summary>
+        /// The command id is followed by CommandToID and Ping.
+        /// </summary>
+        public byte[] Build()
+        {
+            using (GBufferWriter Data = new GBufferWriter())
+            {
+                Data.Write(CommandID);
+                Data.WriteOptimized(CommandToID);
+                Data.WriteOptimized(Ping);
+                return Data.ToArray();
+            }
+        }
+
+        public byte[] Build(GProtocolType pType)
+        {
+            if ((pType == GProtocolType.WebSocket))
+            {
+                return System.Text.Encoding.UTF8.GetBytes((GWebSocketProtocol.COM_CHAR_FIRST + CommandID) 
+                            + (GWebSocketProtocol.COM_CHAR_VALUE + CommandToID) 
+                            + (GWebSocketProtocol.COM_CHAR_VALUE + GWebSocketProtocol.BuildValue(Ping)) 
+                            + GWebSocketProtocol.COM_CHAR_VALUE);
+            }
+            else if ((pType == GProtocolType.Default))
+            {
+                return Build();
+            }
+
+            return null;
+        }
+
+        public string BuildToString()
+        {
+            string ret = "{";
+            ret = (ret + ("\"ping\":\"" + (Ping.ToString().Replace("\"", "\\\"") + "\"")));
+            ret += ("}");
+            return ret;
+        }
+
+        /// <summary>
+        /// The layout is the command id, then CommandToID and Ping. Both branches read in that
+        /// order.
+        /// </summary>
+        public static ComSocketPing Decode(byte[] data)
+        {
+            if (GWebSocketProtocol.IsWebSocketProtocolData(data))
+            {
+                string raw = System.Text.Encoding.UTF8.GetString(data);
+                ComSocketPing ret = default(ComSocketPing);
+                GWebSocketProtocol.GetNextValue(ref raw);
+                ret.CommandToID = GWebSocketProtocol.GetNextValue(ref raw);
+                // Convert.ToInt32 throws on text that is not a whole number or is out of the Int32
+                // range. When called from Execute, that ends up logged and the handler is not run.
+                ret.Ping = Convert.ToInt32(GWebSocketProtocol.GetNextValue(ref raw));
+                return ret;
+            }
+
+            using (GBufferReader Data = new GBufferReader(data))
+            {
+                Data.ReadUIN();
+				ComSocketPing Commandsegs = new ComSocketPing();
+				Commandsegs.cl = null;
+                Commandsegs.CommandToID = Data.ReadOptimizedUIN();
+                // Must match WriteOptimized(int) in Build. A plain Int32 read would misalign the
+                // buffer.
+                Commandsegs.Ping = Data.ReadOptimizedInt32();
+
+                return Commandsegs;
+            }
+        }
+    }
+
+    /// <summary>
+    /// A command carrying the ConnectionID of a connection.
+    /// </summary>
+    public struct ComSocketConnect : IGCommand
+    {
+        
+        private IGConnection cl;
+
+        private _ComSocketConnectEvent onCommand;
+
+        public UIN ConnectionID;
+
+        public static string Commandname
+        {
+            get
+            {
+                return "ComSocketConnect";
+            }
+        }
+
+        public static UIN Commandid
+        {
+            get
+            {
+                return UIN.LoadFromString("4B6859A56228BBE2");
+            }
+        }
+
+        public UIN CommandID
+        {
+            get
+            {
+                return Commandid;
+            }
+        }
+
+        public UIN CommandToID { get; set; }
+
+        public string CommandName
+        {
+            get
+            {
+                return Commandname;
+            }
+        }
+
+        public IGConnection Client
+        {
+            get
+            {
+                return cl;
+            }
+            set
+            {
+                cl = value;
+            }
+        }
+
+        public override string ToString()
+        {
+            return Commandname;
+        }
+
+        public string[] GetFieldValueList(string trueValue, string falseValue)
+        {
+            return new string[] {
+                GConvert.ObjectToString(ConnectionID, trueValue, falseValue)};
+        }
+
+        public string[] GetFieldNameList()
+        {
+            return new string[] {
+                "ConnectionID"};
+        }
+
+        public IGCommand FillCommand(string[] fieldList)
+        {
+            if ((fieldList.Length >= 1))
+            {
+                ComSocketConnect X = default(ComSocketConnect);
+                X.ConnectionID = GConvert.StringToObject<UIN>(fieldList[0]);
+                return X;
+            }
+            else
+            {
+                return default(ComSocketConnect);
+            }
+        }
+
+        /// <summary>
+        /// Looks for the lower-case key "connectionid".
+        /// </summary>
+        public IGCommand FillCommand(Dictionary<string, string> dic)
+        {
+            ComSocketConnect X = default(ComSocketConnect);
+            if (((dic.Count > 0) 
+                        && dic.ContainsKey("ConnectionID".ToLower())))
+            {
+                X.ConnectionID = GConvert.StringToObject<UIN>(dic["ConnectionID".ToLower()]);
+            }
+
+            return X;
+        }
+
+        public void Execute(IGConnection client, byte[] data)
+        {
+            try
+            {
+                if ((onCommand != null))
+                {
+                    ComSocketConnect Commandsegs = Decode(data);
+                    Commandsegs.cl = client;
+                    onCommand(Commandsegs);
+                }
+            }
+
+            catch (Exception ex)
+            {
+                GError.AddError(("ComSocketConnect.Execute " + ex.Message));
+            }
+        }
+
+        public void Execute(IGCommand com)
+        {
+            try
+            {
+                if (((onCommand != null)
+                            && (com is ComSocketConnect)))
+                {
+                    onCommand(((ComSocketConnect)(com)));
+                }
+            }
+
+            catch (Exception ex)
+            {
+                GError.AddError(("ComSocketConnect.Execute(IGCommand) " + ex.Message));
+            }
+        }
+
+        public void ClearEvents()
+        {
+            onCommand = null;
+        }
+
+        private static void addCommand()
+        {
+            if ((GCommands.ComList.ContainsKey(Commandid) == false))
+            {
+                GCommands.AddCommand(Commandid, default(ComSocketConnect));
+                GCommands.AddCommandName(Commandid, "ComSocketConnect");
+            }
+        }
+
+        public static void AddEvent(_ComSocketConnectEvent comEvent, UIN objID)
+        {
+            addCommand();
+            GCommands.Add<ComSocketConnect, _ComSocketConnectEvent>(Commandid, comEvent, objID);
+        }
+
+        public static void AddEvent(_ComSocketConnectEvent comEvent)
+        {
+            addCommand();
+            GCommands.Add(Commandid, comEvent);
+        }
+
+        public static void RemoveEvent(_ComSocketConnectEvent comEvent, UIN objID)
+        {
+            GCommands.Remove(Commandid, comEvent, objID);
+        }
+
+        public static void RemoveEvent(_ComSocketConnectEvent comEvent)
+        {
+            GCommands.Remove(Commandid, comEvent);
+        }
+
+        public void AddEvent<T>(T e)
+        {
+            if ((e is _ComSocketConnectEvent))
+            {
+                onCommand += ((_ComSocketConnectEvent)((object)(e)));
+            }
+        }
+
+        public void RemoveEvent<T>(T e)
+        {
+            if ((e is _ComSocketConnectEvent))
+            {
+                onCommand -= ((_ComSocketConnectEvent)((object)(e)));
+            }
+        }
+
+        public void RemoveModuleEvents(UIN dmid)
+        {
+            GCommands.RemoveByModule(dmid);
+        }
+
+        public void AddEvent<T>(UIN dmid, T e)
+        {
+            if ((e is _ComSocketConnectEvent))
+            {
+                lock (GCommands.ComLocker)
+                {
+                    if ((GCommands.OnCommandList.ContainsKey(dmid) == false))
+                    {
+                        GCommands.OnCommandList[dmid] = new List<GModuleCommandItem> { };
+                    }
+
+                    GCommands.OnCommandList[dmid].Add(new GModuleCommandItem
+                    {
+                        CommandID = this.CommandID,
+                        CommandEvent = e           
+                    });
+
+                    onCommand += ((_ComSocketConnectEvent)((object)(e)));
+                }
+            }
+        }
+
+        public void RemoveEvent<T>(UIN dmid, T e)
+        {
+        }
+
+        /// <summary>
+        /// The command id is followed by the two optimized UIN fields.
+        /// </summary>
+        public byte[] Build()
+        {
+            using (GBufferWriter Data = new GBufferWriter())
+            {
+                Data.Write(CommandID);
+                Data.WriteOptimized(CommandToID);
+                Data.WriteOptimized(ConnectionID);
+                return Data.ToArray();
+            }
+        }
+
+        public byte[] Build(GProtocolType pType)
+        {
+            if ((pType == GProtocolType.WebSocket))
+            {
+                return System.Text.Encoding.UTF8.GetBytes((GWebSocketProtocol.COM_CHAR_FIRST + CommandID) 
+                            + (GWebSocketProtocol.COM_CHAR_VALUE + CommandToID) 
+                            + (GWebSocketProtocol.COM_CHAR_VALUE + GWebSocketProtocol.BuildValue(ConnectionID)) 
+                            + GWebSocketProtocol.COM_CHAR_VALUE);
+            }
+            else if ((pType == GProtocolType.Default))
+            {
+                return Build();
+            }
+
+            return null;
+        }
+
+        public string BuildToString()
+        {
+            string ret = "{";
+            ret = (ret + ("\"connectionid\":\"" + (ConnectionID.ToString().Replace("\"", "\\\"") + "\"")));
+            ret += ("}");
+            return ret;
+        }
+
+        /// <summary>
+        /// The layout is the command id, then CommandToID and ConnectionID, in the same order Build
+        /// writes them.
+        /// </summary>
+        public static ComSocketConnect Decode(byte[] data)
+        {
+            if (GWebSocketProtocol.IsWebSocketProtocolData(data))
+            {
+                string raw = System.Text.Encoding.UTF8.GetString(data);
+                ComSocketConnect ret = default(ComSocketConnect);
+                GWebSocketProtocol.GetNextValue(ref raw);
+                ret.CommandToID = GWebSocketProtocol.GetNextValue(ref raw);
+                // The text value is assigned straight to a UIN, as in the other commands.
+                ret.ConnectionID = GWebSocketProtocol.GetNextValue(ref raw);
+                return ret;
+            }
+
+            using (GBufferReader Data = new GBufferReader(data))
+            {
+                Data.ReadUIN();
+				ComSocketConnect Commandsegs = new ComSocketConnect();
+				Commandsegs.cl = null;
+                Commandsegs.CommandToID = Data.ReadOptimizedUIN();
+                Commandsegs.ConnectionID = Data.ReadOptimizedUIN();
+
+                return Commandsegs;
+            }
+        }
+    }
+}
