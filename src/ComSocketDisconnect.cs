@@ -362,7 +362,7 @@ namespace GServer
         {
             switch (pType)
             {
-                case GProtocolType.Normal:
+                case GProtocolType.Default:
                     return this.Build();
                 case GProtocolType.WebSocket:
                     // In the text form every value, including the last, is followed by

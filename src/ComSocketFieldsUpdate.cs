@@ -417,7 +417,7 @@ namespace GServer
         public byte[] Build(GProtocolType pType)
         {
             // UDP uses the binary layout. Protocol types other than UDP and WebSocket return null.
-            if (pType == GProtocolType.UDP)
+            if (pType == GProtocolType.Default)
             {
                 return Build();
             }

@@ -342,7 +342,7 @@ namespace GServer
         {
             // UDP gets the binary form, WebSocket gets the text form, and every other protocol
             // type gets null.
-            if (pType == GProtocolType.UDP)
+            if (pType == GProtocolType.Default)
             {
                 return Build();
             }

@@ -371,7 +371,7 @@ namespace GServer
         {
             switch (pType)
             {
-                case GProtocolType.Normal:
+                case GProtocolType.Default:
                     return this.Build();
                 case GProtocolType.WebSocket:
                     // A COM_CHAR_VALUE follows every value, and Decode splits on it in the same

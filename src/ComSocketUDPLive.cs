@@ -379,7 +379,7 @@ namespace GServer
         {
             switch (pType)
             {
-                case GProtocolType.Normal:
+                case GProtocolType.Default:
                     return this.Build();
                 case GProtocolType.WebSocket:
                     // Each value is followed by COM_CHAR_VALUE, giving six separated values that

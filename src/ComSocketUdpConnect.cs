@@ -263,7 +263,7 @@ namespace GServer
 		/// <param name="pType">通信プロトコルのタイプ</param>
 		public byte[] Build(GProtocolType pType){
 			switch(pType){
-				case GProtocolType.TCP:
+				case GProtocolType.Default:
 					return Build();
 				case GProtocolType.WebSocket:
 					// Text form for WebSocket clients: each value is followed by the separator, in

@@ -4,7 +4,6 @@ namespace GServer
 {
 	//[ComSocketHttpConnect]
 	
-	public delegate void _ComSocketHttpConnectEvent(ComSocketHttpConnect com);
 	
 	public struct ComSocketHttpConnect : IGCommand
 	{
@@ -196,7 +195,7 @@ namespace GServer
 		{
 			switch (pType)
 			{
-				case GProtocolType.TCP:
+				case GProtocolType.Default:
 					{
 						return Build();
 					}
@@ -253,7 +252,6 @@ namespace GServer
 	
 	//[ComSocketHttpPing]
 	
-	public delegate void _ComSocketHttpPingEvent(ComSocketHttpPing com);
 	
 	public struct ComSocketHttpPing : IGCommand
 	{
@@ -445,7 +443,7 @@ namespace GServer
 		{
 			switch (pType)
 			{
-				case GProtocolType.TCP:
+				case GProtocolType.Default:
 					{
 						return Build();
 					}
@@ -502,7 +500,6 @@ namespace GServer
 	
 	//[ComSocketHttpClose]
 	
-	public delegate void _ComSocketHttpCloseEvent(ComSocketHttpClose com);
 	
 	public struct ComSocketHttpClose : IGCommand
 	{
@@ -694,7 +691,7 @@ namespace GServer
 		{
 			switch (pType)
 			{
-				case GProtocolType.TCP:
+				case GProtocolType.Default:
 					{
 						return Build();
 					}

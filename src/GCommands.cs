@@ -195,7 +195,7 @@ namespace GServer
         }
         public byte[] Build(GProtocolType pType)
         {
-            if(pType == GProtocolType.Unique)
+            if(pType == GProtocolType.Default)
             {
                 return Build();
             }
@@ -462,7 +462,7 @@ namespace GServer
         }
         public byte[] Build(GProtocolType pType)
         {
-            if(pType == GProtocolType.Unique)
+            if(pType == GProtocolType.Default)
             {
                 return Build();
             }
@@ -715,7 +715,7 @@ namespace GServer
         }
         public byte[] Build(GProtocolType pType)
         {
-            if(pType == GProtocolType.Unique)
+            if(pType == GProtocolType.Default)
             {
                 return Build();
             }

@@ -301,7 +301,7 @@ namespace GServer
         }
         public byte[] Build(GProtocolType pType)
         {
-            if (pType == GProtocolType.TCP)
+            if (pType == GProtocolType.Default)
             {
                 return this.Build();
             }

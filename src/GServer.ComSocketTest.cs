@@ -362,7 +362,7 @@ namespace GServer
         /// </summary>
         public byte[] Build(GProtocolType pType)
         {
-            if (pType == GProtocolType.TCP)
+            if (pType == GProtocolType.Default)
             {
                 return this.Build();
             }

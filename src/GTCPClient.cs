@@ -324,18 +324,18 @@ namespace GServer
 	    {
 		if (this.OnConnect != null)
 		    OnConnect(this);
-		ComSocketConnect connected;
+		ComSocketConnect connected = new ComSocketConnect();
 		connected.ConnectionID = ID;
 		// Connect notices go to the same three handler groups as received commands. A fresh struct
 		// is used for each call.
 		GCommands.Execute(this, connected.Build());
 		if (id != UIN.EmptyUin)
 		{
-		    ComSocketConnect connected2;
+		    ComSocketConnect connected2 = new ComSocketConnect();
 		    connected2.ConnectionID = ID;
 		    GCommands.Execute(this, connected2.Build(), id);
 		}
-		ComSocketConnect connected3;
+		ComSocketConnect connected3 = new ComSocketConnect();
 		connected3.ConnectionID = ID;
 		GCommands.Execute(this, connected3.Build(), clientComID);
 	    }
@@ -530,7 +530,6 @@ namespace GServer
 	    }
 	}
 
-	GCommand command = new GCommand();
 
 	//прицепляемся к окончанию приема
 	private void readEventArgCompleted(object sender, SocketAsyncEventArgs e)
@@ -615,16 +614,16 @@ namespace GServer
 	    {
 		if (this.OnDisconnect != null)
 		    OnDisconnect(this);
-		ComSocketDisconnect disconnected;
+		ComSocketDisconnect disconnected = new ComSocketDisconnect();
 		disconnected.ConnectionID = ID;
 		GCommands.Execute(this, disconnected.Build());
 		if (id != UIN.EmptyUin)
 		{
-		    ComSocketDisconnect disconnected2;
+		    ComSocketDisconnect disconnected2 = new ComSocketDisconnect();
 		    disconnected2.ConnectionID = ID;
 		    GCommands.Execute(this, disconnected2.Build(), id);
 		}
-		ComSocketDisconnect disconnected3;
+		ComSocketDisconnect disconnected3 = new ComSocketDisconnect();
 		disconnected3.ConnectionID = ID;
 		GCommands.Execute(this, disconnected3.Build(), clientComID);
 	    }

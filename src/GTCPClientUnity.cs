@@ -246,17 +246,17 @@ namespace GServer
 
 			// Handlers run before InitReceive, so they see the connection before any command
 			// arrives.
-			ComSocketConnect connected;
+			ComSocketConnect connected = new ComSocketConnect();
 			connected.ConnectionID = ID;
 			GCommands.Execute(this, connected.Build());
 			if (id != UIN.EmptyUin)
 			{
-			    ComSocketConnect connected2;
+			    ComSocketConnect connected2 = new ComSocketConnect();
 			    connected2.ConnectionID = ID;
 			    GCommands.Execute(this, connected2.Build(), id);
 			}
 
-			ComSocketConnect connected3;
+			ComSocketConnect connected3 = new ComSocketConnect();
 			connected3.ConnectionID = ID;
 			GCommands.Execute(this, connected3.Build(), clientComID);
 
@@ -303,18 +303,18 @@ namespace GServer
 			client.Close();
 		if (_connected)
 		{
-		    ComSocketDisconnect disconnected;
+		    ComSocketDisconnect disconnected = new ComSocketDisconnect();
 		    disconnected.ConnectionID = ID;
 		    GCommands.Execute(this, disconnected.Build());
 
 		    if (id != UIN.EmptyUin)
 		    {
-			ComSocketDisconnect disconnected2;
+			ComSocketDisconnect disconnected2 = new ComSocketDisconnect();
 			disconnected2.ConnectionID = ID;
 			GCommands.Execute(this, disconnected2.Build(), id);
 		    }
 
-		    ComSocketDisconnect disconnected3;
+		    ComSocketDisconnect disconnected3 = new ComSocketDisconnect();
 		    disconnected3.ConnectionID = ID;
 		    GCommands.Execute(this, disconnected3.Build(), clientComID);
 		}
