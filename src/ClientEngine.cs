@@ -729,10 +729,6 @@ namespace GServer
             lock (locker)
             {
                 byte[] data = packet;
-                if (packet.Length > 0)
-                {
-                    GBufferManager.SetBuffer(packet);
-                }
                 packet = new byte[0];
                 return data;
             }

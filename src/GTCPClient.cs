@@ -28,8 +28,9 @@ namespace GServer
 	object readDataLocker = new object();
 	/// <summary>
 	/// Separate lock objects guard connect, disconnect, the ping timer, sending and receiving.
-	/// Close() always takes sendLocker, then readLocker, then timerLocker, so any new path that
-	/// nests these must keep the same order.
+	/// Close() always takes readLocker, then sendLocker, then timerLocker, the order of the receive
+	/// path, whose handlers send while it holds readLocker; any new path that nests these must keep
+	/// the same order.
 	/// </summary>
 	object connectLocker = new object();
 	object disconnectLocker = new object();
@@ -109,9 +110,9 @@ namespace GServer
 	    GCommands.AddCommand(ComSocketPing.Commandid, new ComSocketPing());
 	    GCommands.AddCommand(ComSocketConnect.Commandid, new ComSocketConnect());
 	    GCommands.AddCommand(ComSocketDisconnect.Commandid, new ComSocketDisconnect());
-	    ComSocketLB.AddEvent(onLoadBalancer);
 	    // Handlers are keyed by ID, which is still clientComID at this point, because id is only
 	    // set later by onFieldsUpdate.
+	    ComSocketLB.AddEvent(onLoadBalancer, ID);
 	    ComSocketPing.AddEvent(onSocketPing, ID);
 	    ComSocketTcpDisconnect.AddEvent(onSocketDisconnect, ID);
 	    ComSocketFieldsUpdate.AddEvent(onFieldsUpdate, ID);
@@ -194,9 +195,9 @@ namespace GServer
 	{
 	    try
 	    {
-		lock (sendLocker)
+		lock (readLocker)
 		{
-		    lock (readLocker)
+		    lock (sendLocker)
 		    {
 			lock (timerLocker)
 			{
@@ -415,10 +416,11 @@ namespace GServer
 			    sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
 			    //подключаемся
+			    bool pending;
 			    try
 			    {
 				connectArg.RemoteEndPoint = RemoteAddr;
-				sock.ConnectAsync(connectArg);
+				pending = sock.ConnectAsync(connectArg);
 			    }
 			    catch (Exception)
 			    {
@@ -430,6 +432,10 @@ namespace GServer
 			    }
 			    //всё хорошо, то окончательно запоминаем сокет
 			    Interlocked.Exchange<Socket>(ref clientSocket, sock);
+			    // Completed is not raised when the connect finishes at once; the handler runs on the
+			    // pool, so a failed attempt that retries does not recurse on this stack.
+			    if (!pending)
+				ThreadPool.QueueUserWorkItem(o => connectEventArgCompleted(null, connectArg));
 			}
 		    }
 		}
@@ -539,6 +545,7 @@ namespace GServer
 
 		lock (readLocker)
 		{
+		    Socket readSocket = clientSocket;
 		    //если что-то пошло не так, то закрываем соединение
 		    if (clientSocket != null)
 		    {
@@ -584,8 +591,10 @@ namespace GServer
 					}
 				    }
 				// The next receive is posted only after this chunk is parsed, so chunks are
-				// appended in arrival order.
-				InitReceive();
+				// appended in arrival order; a handler that moved the client to a new socket
+				// has started that socket's receive already.
+				if (clientSocket == readSocket)
+				    InitReceive();
 			    }
 			    else
 			    {

@@ -83,7 +83,7 @@ namespace GServer
 	}
 	private void init()
 	{
-	    ComSocketLB.AddEvent(onLoadBalancer);
+	    ComSocketLB.AddEvent(onLoadBalancer, ID);
 	    ComSocketTick.AddEvent(onSocketTick, ID);
 	    ComSocketPing.AddEvent(onSocketPing, ID);
 	    ComSocketTcpDisconnect.AddEvent(onSocketDisconnect, ID);
@@ -385,9 +385,9 @@ namespace GServer
 					    }
 				    }
 				}
-			    // Receiving restarts only while the socket stays connected, so a dropped link ends
-			    // the read loop.
-			    if (client.Client.Connected)
+			    // Receiving restarts only while the socket stays connected and is still the one
+			    // read from, so a dropped or redirected link ends this read loop.
+			    if (client.Client != null && client.Connected && client.GetStream() == strm)
 			    {
 				InitReceive();
 			    }

@@ -155,16 +155,16 @@ namespace GServer {
                 Interlocked.Exchange(ref sendCloseCount, 0);
                 GCommands.Execute(new ComSocketDisconnect {
                     Client = this,
-                    ConnectionID = id
+                    ConnectionID = ID
                 });
                 GCommands.Execute(clientComID, new ComSocketDisconnect {
                     Client = this,
-                    ConnectionID = id
+                    ConnectionID = ID
                 });
                 if (id != UIN.EmptyUin) {
                     GCommands.Execute(id, new ComSocketDisconnect {
                         Client = this,
-                        ConnectionID = id
+                        ConnectionID = ID
                     });
                 }
                 _closing = false;
@@ -187,7 +187,8 @@ namespace GServer {
                     ConnectionID = ID
                 });
 
-                SendCommand(new ComSocketPing { Ping = GUtils.TickCount });
+                Interlocked.Exchange(ref sendPingTick, GUtils.TickCount);
+                SendCommand(new ComSocketPing { Ping = sendPingTick });
                 SendCommand(new ComSocketTick { ClientTick = GUtils.TickCount });
             }
             catch(Exception e) {
