@@ -109,13 +109,13 @@ namespace GServer {
             }
         }
         public static bool IsWebSocketProtocolData(byte[] data) {
-            return data[0] == 65 && data[1] == 65 && data[2] == 65 && data[3] == 65 && data[16] == COM_BYTE_VALUE;
+            return Uri.IsHexDigit((char)data[0]) && Uri.IsHexDigit((char)data[1]) && Uri.IsHexDigit((char)data[2]) && Uri.IsHexDigit((char)data[3]) && data[16] == COM_BYTE_VALUE;
         }
         public static string GetNextValue(ref string value) {
             string ret = value;
-            if (ret.IndexOf(COM_CHAR_VALUE) > -1) {
-                ret = ret.Substring(0, ret.IndexOf(COM_CHAR_VALUE));
-                value = value.Substring(value.IndexOf(COM_CHAR_VALUE) + 1);
+            if (ret.IndexOf(COM_CHAR_VALUE, StringComparison.Ordinal) > -1) {
+                ret = ret.Substring(0, ret.IndexOf(COM_CHAR_VALUE, StringComparison.Ordinal));
+                value = value.Substring(value.IndexOf(COM_CHAR_VALUE, StringComparison.Ordinal) + 1);
             }
             return ret;
         }
@@ -162,7 +162,7 @@ namespace GServer {
         }
         private static int GetLastIndex(byte[] data, int start) {
             for (int i = start; i < data.Length - 1; i++) {
-                if (data[i + 1] == 255 && data[i] == COM_BYTE_END) {
+                if (data[i + 1] == 255 && (data[i] == COM_BYTE_END || data[i] == COM_BYTE_VALUE)) {
                     return i;
                 }
             }
