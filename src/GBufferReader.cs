@@ -7,7 +7,7 @@ namespace GServer
     /// <summary>
     /// Reads little-endian values (as BitConverter gives on common hardware) from a byte buffer,
     /// advancing Position. A short buffer never throws from the fixed-size readers: they report
-    /// through GError, set Position to the last index and return a default value.
+    /// through GError, set Position to the end and return a default value.
     /// </summary>
     public class GBufferReader : IDisposable
     {
@@ -211,9 +211,9 @@ namespace GServer
         {
             if (buffer.Length - Position < 1)
             {
-                // Parking Position at the last index makes every later read fail the same check,
+                // Parking Position at the end makes every later read fail the same check,
                 // so one overrun does not turn into reading unrelated data.
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadBool end array");
                 return false;
             }
@@ -236,7 +236,7 @@ namespace GServer
         {
             if (buffer.Length - Position < 4)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadInt32 end array");
                 return 0;
             }
@@ -253,7 +253,7 @@ namespace GServer
         {
             if (buffer.Length - Position < 2)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadInt16 end array");
                 return 0;
             }
@@ -270,7 +270,7 @@ namespace GServer
         {
             if (buffer.Length - Position < 8)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadInt64 end array");
                 return 0;
             }
@@ -287,7 +287,7 @@ namespace GServer
         {
             if (buffer.Length - Position < 1)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadByte end array");
                 return 0;
             }
@@ -304,7 +304,7 @@ namespace GServer
         {
             if (buffer.Length - Position < 1)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadSByte end array");
                 return 0;
             }
@@ -322,7 +322,7 @@ namespace GServer
         {
             if (buffer.Length - Position < 4)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadUint32 end array");
                 return 0;
             }
@@ -339,7 +339,7 @@ namespace GServer
         {
             if (buffer.Length - Position < 2)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadUint16 end array");
                 return 0;
             }
@@ -357,7 +357,7 @@ namespace GServer
         {
             if (buffer.Length - Position < 8)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadUint32 end array");
                 return 0;
             }
@@ -375,7 +375,7 @@ namespace GServer
         {
             if (buffer.Length - Position < 4)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadSingle end array");
                 return 0;
             }
@@ -393,7 +393,7 @@ namespace GServer
         {
             if (buffer.Length - Position < 8)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadDouble end array");
                 return 0;
             }
@@ -412,7 +412,7 @@ namespace GServer
             // Unlike the other readers this returns without reporting an error.
             if (buffer.Length - Position < 4)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 return "";
             }
 
@@ -443,7 +443,7 @@ namespace GServer
         {
             if (buffer.Length - Position < 4)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadByteArray end array");
                 return null;
             }
@@ -473,7 +473,7 @@ namespace GServer
         {
             if (buffer.Length - Position < 4)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadByteArray end array");
                 return null;
             }
@@ -503,7 +503,7 @@ namespace GServer
         {
             if (buffer.Length - Position < 1)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadUIN end array");
                 return UIN.EmptyUin;
             }
@@ -517,7 +517,7 @@ namespace GServer
 
             if (buffer.Length - Position < 8)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadUIN end array");
                 return UIN.EmptyUin;
             }
@@ -536,7 +536,7 @@ namespace GServer
         {
             if (buffer.Length - Position < 1)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadGuid end array");
                 return Guid.Empty;
             }
@@ -549,7 +549,7 @@ namespace GServer
 
             if (buffer.Length - Position < 16)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadGuid end array");
                 return Guid.Empty;
             }
@@ -568,7 +568,7 @@ namespace GServer
         {
             if (buffer.Length - Position < 8)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadUIN end array");
                 return UIN.EmptyUin;
             }
@@ -587,7 +587,7 @@ namespace GServer
         {
             if (buffer.Length - Position < 16)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadGuid end array");
                 return Guid.Empty;
             }
@@ -606,7 +606,7 @@ namespace GServer
         {
             if (buffer.Length - Position < 8)
             {
-                Position = buffer.Length - 1;
+                Position = buffer.Length;
                 GError.AddError(fieldName + " ReadDateTime end array");
                 return DateTime.MinValue;
             }

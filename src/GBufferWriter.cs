@@ -38,10 +38,10 @@ namespace GServer
         private static int GetTypeSize(FieldInfo info, Object obj)
         {
             if (info.FieldType == typeof(Int32) || info.FieldType == typeof(UInt32) || info.FieldType == typeof(float)) return 4;
-            if (info.FieldType == typeof(Int64) || info.FieldType == typeof(UInt64) || info.FieldType == typeof(DateTime)) return 8;
+            if (info.FieldType == typeof(Int64) || info.FieldType == typeof(UInt64) || info.FieldType == typeof(DateTime) || info.FieldType == typeof(double) || info.FieldType == typeof(UIN)) return 8;
             if (info.FieldType == typeof(Int16) || info.FieldType == typeof(UInt16)) return 2;
             if (info.FieldType == typeof(byte) || info.FieldType == typeof(sbyte) || info.FieldType == typeof(bool)) return 1;
-            if (info.FieldType == typeof(UIN) || info.FieldType == typeof(Guid)) return 16;
+            if (info.FieldType == typeof(Guid)) return 16;
             if (info.FieldType == typeof(string))
             {
                 if (info.GetValue(obj) == null || String.IsNullOrEmpty(info.GetValue(obj).ToString()))

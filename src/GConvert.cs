@@ -1162,29 +1162,28 @@ namespace GServer
         }
 
         /// <summary>
-        /// Reads the first 16 bytes as a Guid and returns it converted to UIN. Under 16 bytes gives
-        /// the conversion of Guid.Empty.
+        /// Reads the first 16 bytes as a Guid. Under 16 bytes gives Guid.Empty.
         /// </summary>
-        public static UIN ToGuid(byte[] data)
+        public static Guid ToGuid(byte[] data)
         {
             if ((data != null) && (data.Length >= 16))
             {
                 Byte[] uinarr = new byte[16];
                 Buffer.BlockCopy(data, 0, uinarr, 0, 16);
-                return (UIN)new Guid(uinarr);
+                return new Guid(uinarr);
             }
-            return (UIN)Guid.Empty;
+            return Guid.Empty;
         }
 
-        public static UIN ToGuid(byte[] data, int pos)
+        public static Guid ToGuid(byte[] data, int pos)
         {
             if ((data != null) && (data.Length - pos >= 16))
             {
                 Byte[] uinarr = new byte[16];
                 Buffer.BlockCopy(data, pos, uinarr, 0, 16);
-                return (UIN)new Guid(uinarr);
+                return new Guid(uinarr);
             }
-            return (UIN)Guid.Empty;
+            return Guid.Empty;
 
         }
 
@@ -1692,15 +1691,15 @@ namespace GServer
 
         /// <summary>
         /// Needs at least 16 characters. The Guid(string) constructor throws FormatException on
-        /// text that is not a valid Guid, and the Guid is then converted to UIN.
+        /// text that is not a valid Guid.
         /// </summary>
-        public static UIN ToGuid(string data)
+        public static Guid ToGuid(string data)
         {
             if ((data != null) && (data.Length >= 16))
             {
-                return (UIN)new Guid(data);
+                return new Guid(data);
             }
-            return (UIN)Guid.Empty;
+            return Guid.Empty;
         }
 
         #endregion

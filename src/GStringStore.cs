@@ -82,9 +82,8 @@ namespace GServer
 			if (string.IsNullOrEmpty(data))
 				return;
 			Type objType = obj.GetType();
-			// Splits on '&' only; the leading "{" from Serialize stays on the first key, so that
-			// field is not matched by GetField.
-			string[] fields = data.Split("&"[0]);
+			// Splits on '&' only, once the leading "{" from Serialize is taken off.
+			string[] fields = data.TrimStart("{"[0]).Split("&"[0]);
 			foreach (string field in fields)
 			{
 				// A field with no '=' makes IndexOf return -1 and Substring throw.
@@ -95,7 +94,7 @@ namespace GServer
 				FieldInfo info = objType.GetField(key);
 				if (info != null)
 				{
-					info.SetValue(obj, GConvert.StringToObject(value, info.GetValue(obj)));
+					info.SetValue(obj, GConvert.StringToObject(value, info.FieldType));
 				}
 			}
 		}
@@ -107,7 +106,7 @@ namespace GServer
 		{
 			if (string.IsNullOrEmpty(data))
 				return null;
-			string[] keys = data.Split("&"[0]);
+			string[] keys = data.TrimStart("{"[0]).Split("&"[0]);
 			using (GBufferWriter bw = new GBufferWriter())
 			{
 				bw.Write(keys.Length);

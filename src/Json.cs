@@ -74,6 +74,16 @@ namespace GServer
 			}
 		}
 
+		/// <summary>
+		/// Takes off one quote at each end, so that an escaped quote at the end of a value stays.
+		/// </summary>
+		private static string unquote(string value)
+		{
+			if (value.StartsWith("\"")) value = value.Substring(1);
+			if (value.EndsWith("\"")) value = value.Substring(0, value.Length - 1);
+			return value;
+		}
+
 		public static void Deserialize(string data, object obj)
 		{
 			if (string.IsNullOrEmpty(data))
@@ -91,13 +101,11 @@ namespace GServer
 				key = key.Trim(" "[0]);
 				key = key.Trim("\""[0]);
 				value = value.Trim(" "[0]);
-				value = value.Trim("\""[0]);
+				value = unquote(value);
 				value = value.Replace("\\\"", "\"");
 				FieldInfo info = objType.GetField(key);
 				if (info != null)
 				{
-					// Unlike GStringStore, this passes the field type, not the current value, to
-					// GConvert.
 					info.SetValue(obj, GConvert.StringToObject(value, info.FieldType));
 				}
 			}
@@ -120,7 +128,7 @@ namespace GServer
 					dicKey = dicKey.Trim(" "[0]);
 					dicKey = dicKey.Trim("\""[0]);
 					dicValue = dicValue.Trim(" "[0]);
-					dicValue = dicValue.Trim("\""[0]);
+					dicValue = unquote(dicValue);
 					dicValue = dicValue.Replace("\\\"", "\"");
 
 					bw.Write(dicKey);
@@ -149,7 +157,7 @@ namespace GServer
 					dicKey = dicKey.Trim(" "[0]);
 					dicKey = dicKey.Trim("\""[0]);
 					dicValue = dicValue.Trim(" "[0]);
-					dicValue = dicValue.Trim("\""[0]);
+					dicValue = unquote(dicValue);
 					dicValue = dicValue.Replace("\\\"", "\"");
 
 					dictionary[dicKey] = dicValue;

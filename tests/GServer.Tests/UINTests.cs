@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using GServer;
 using Xunit;
@@ -23,6 +24,31 @@ namespace GServer.Tests
             {
                 File.Delete(file);
             }
+        }
+
+        [Fact]
+        public void LoadFromStringReadsEachTextForm()
+        {
+            UIN full = UIN.LoadFromString("423E997EDCE38DE3");
+            Assert.Equal(0x423E997EDCE38DE3UL, BitConverter.ToUInt64(full.GetBytes(), 0));
+            Assert.Equal("423E997EDCE38DE3", full.ToString());
+            Assert.Equal("00000000000ABCDE", UIN.LoadFromString("ABCDE").ToString());
+            Assert.Equal(12345UL, BitConverter.ToUInt64(UIN.LoadFromString("12345").GetBytes(), 0));
+            Assert.Equal("1A2B3C4D5E6F7081", UIN.LoadFromString("{1A2B3C4D-5E6F-7081-92A3-B4C5D6E7F809}").ToString());
+            Assert.Equal(UIN.EmptyUin, UIN.LoadFromString("0"));
+        }
+
+        [Fact]
+        public void BytesGuidsAndXorKeepTheValue()
+        {
+            UIN a = UIN.NewUin;
+            UIN b = UIN.NewUin;
+            Assert.NotEqual(a, b);
+            Assert.Equal(a, new UIN((byte[])a));
+            Assert.Equal(a, (UIN)(Guid)a);
+            Assert.Equal(b + a, a + b);
+            Assert.Equal(a, a + b + b);
+            Assert.Equal(UIN.EmptyUin, a + a);
         }
     }
 }
