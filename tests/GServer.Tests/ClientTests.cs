@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -174,8 +175,10 @@ namespace GServer.Tests
             }
         }
 
-        [Fact]
-        public void TcpClientReconnectsAfterTheServerDrops()
+        /// <summary>
+        /// Runs the body with a GTCPClient that the stand-in holds, then ends both.
+        /// </summary>
+        static void withConnectedTcpClient(Action<StandInServer, GTCPClient, Notices> body)
         {
             using (StandInServer server = new StandInServer(0))
             {
@@ -184,15 +187,25 @@ namespace GServer.Tests
                 try
                 {
                     client.Connect(Host, server.Port);
+                    // The stand-in holds the client once its ComSocketFieldsUpdate has arrived.
                     Assert.True(Wait.Until(() => notices.Connects.Count == 1 && client.ID != notices.Key));
-                    server.Drop();
-                    Assert.True(Wait.Until(() => notices.Disconnects.Count == 1 && notices.Connects.Count == 2 && client.Connected, 10000));
+                    body(server, client, notices);
                 }
                 finally
                 {
                     End(client, notices);
                 }
             }
+        }
+
+        [Fact]
+        public void TcpClientReconnectsAfterTheServerDrops()
+        {
+            withConnectedTcpClient((server, client, notices) =>
+            {
+                server.Drop();
+                Assert.True(Wait.Until(() => notices.Disconnects.Count == 1 && notices.Connects.Count == 2 && client.Connected, 10000));
+            });
         }
 
         [Fact]
@@ -272,25 +285,14 @@ namespace GServer.Tests
         [Fact]
         public void TcpClientKickedByTheServerStaysClosed()
         {
-            using (StandInServer server = new StandInServer(0))
+            withConnectedTcpClient((server, client, notices) =>
             {
-                GTCPClient client = new GTCPClient();
-                Notices notices = new Notices(client);
-                try
-                {
-                    client.Connect(Host, server.Port);
-                    Assert.True(Wait.Until(() => notices.Connects.Count == 1 && client.ID != notices.Key));
-                    server.Kick();
-                    Assert.True(Wait.Until(() => notices.Disconnects.Count == 1));
-                    Thread.Sleep(2500);
-                    Assert.False(client.Connected);
-                    Assert.Equal(1, notices.Connects.Count);
-                }
-                finally
-                {
-                    End(client, notices);
-                }
-            }
+                server.Kick();
+                Assert.True(Wait.Until(() => notices.Disconnects.Count == 1));
+                Thread.Sleep(2500);
+                Assert.False(client.Connected);
+                Assert.Equal(1, notices.Connects.Count);
+            });
         }
 
         [Fact]
