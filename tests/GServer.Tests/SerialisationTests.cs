@@ -178,6 +178,22 @@ namespace GServer.Tests
             Assert.Equal(expected.Active, actual.Active);
         }
 
+        /// <summary>
+        /// The key and value texts of a packed dictionary, in order, after its count.
+        /// </summary>
+        static List<string> unpack(byte[] packed)
+        {
+            List<string> texts = new List<string>();
+            using (GBufferReader r = new GBufferReader(packed))
+            {
+                int count = r.ReadInt32();
+                for (int i = 0; i < 2 * count; i++)
+                    texts.Add(r.ReadString());
+                Assert.Equal(r.Length, r.Position);
+            }
+            return texts;
+        }
+
         [Fact]
         public void JsonRoundTripsObjectsDictionariesAndBuiltText()
         {
@@ -187,11 +203,7 @@ namespace GServer.Tests
 
             Dictionary<string, string> map = new Dictionary<string, string> { { "first", "1" }, { "quote", "ends in \"" } };
             Assert.Equal(map, GJson.GetDictionary(GJson.Serialize(map)));
-            using (GBufferReader r = new GBufferReader(GJson.GetDictionaryPacked(GJson.Serialize(map))))
-            {
-                Assert.Equal(2, r.ReadInt32());
-                Assert.Equal(new[] { "first", "1", "quote", "ends in \"" }, new[] { r.ReadString(), r.ReadString(), r.ReadString(), r.ReadString() });
-            }
+            Assert.Equal(new[] { "first", "1", "quote", "ends in \"" }, unpack(GJson.GetDictionaryPacked(GJson.Serialize(map))));
 
             using (GJsonCommand command = new GJsonCommand())
             {
@@ -215,11 +227,7 @@ namespace GServer.Tests
             sameRecord(record(), read);
 
             Dictionary<string, string> map = new Dictionary<string, string> { { "map", "a=1" }, { "next", "x&y" } };
-            using (GBufferReader r = new GBufferReader(GStringStore.GetDictionaryPacked(GStringStore.Serialize(map))))
-            {
-                Assert.Equal(2, r.ReadInt32());
-                Assert.Equal(new[] { "map", "a=1", "next", "x&y" }, new[] { r.ReadString(), r.ReadString(), r.ReadString(), r.ReadString() });
-            }
+            Assert.Equal(new[] { "map", "a=1", "next", "x&y" }, unpack(GStringStore.GetDictionaryPacked(GStringStore.Serialize(map))));
         }
     }
 }
