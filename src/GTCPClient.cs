@@ -352,7 +352,7 @@ namespace GServer
 	{
 	    try
 	    {
-		// Cleared first, so a failure path that calls connect() again is not blocked by the flag.
+		// Cleared first, so the ping timer's next connect() is not blocked by the flag.
 		Interlocked.Exchange(ref connecting, 0);
 		if ((e != null) && (e.SocketError == SocketError.Success))
 		{
@@ -374,17 +374,12 @@ namespace GServer
 		{
 		    //отсоединение
 		    disconnect();
-		    // After a failed attempt, retries start straight away when reconnect is on, without
-		    // waiting for the timer.
-		    if (reconnect)
-			connect();
+		    // After a failed attempt, the ping timer retries about once a second when reconnect is on.
 		}
 	    }
 	    catch (Exception)
 	    {
 		disconnect();
-		if (reconnect)
-		    connect();
 	    }
 	}
 	int connecting = 0;
@@ -432,8 +427,8 @@ namespace GServer
 			    }
 			    //всё хорошо, то окончательно запоминаем сокет
 			    Interlocked.Exchange<Socket>(ref clientSocket, sock);
-			    // Completed is not raised when the connect finishes at once; the handler runs on the
-			    // pool, so a failed attempt that retries does not recurse on this stack.
+			    // Completed is not raised when the connect finishes at once, so the handler is queued
+			    // to the pool.
 			    if (!pending)
 				ThreadPool.QueueUserWorkItem(o => connectEventArgCompleted(null, connectArg));
 			}

@@ -208,14 +208,20 @@ namespace GServer.Tests
             });
         }
 
-        [Fact]
-        public void TcpClientConnectsOnceAClosedPortOpens()
+        static int freePort()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            GTCPClient client = new GTCPClient();
+            return port;
+        }
+
+        [Fact]
+        public void TcpClientRetriesAClosedPortUntilItOpensOrTheClientCloses()
+        {
+            int port = freePort();
+            GTCPClient client = new GTCPClient(true);
             Notices notices = new Notices(client);
             try
             {
@@ -230,6 +236,23 @@ namespace GServer.Tests
             finally
             {
                 End(client, notices);
+            }
+
+            port = freePort();
+            GTCPClient closed = new GTCPClient(true);
+            Notices closedNotices = new Notices(closed);
+            closed.Connect(Host, port);
+            Thread.Sleep(1500);
+            End(closed, closedNotices);
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            try
+            {
+                Assert.False(listener.Server.Poll(3000000, SelectMode.SelectRead));
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
 
