@@ -58,6 +58,8 @@ namespace GServer
                 {
                     task = false;
                     zadacha = true;
+                    if (i == ss.Length - 1)
+                        dd[s] = "";
                 }
                 else if (task)
                 {

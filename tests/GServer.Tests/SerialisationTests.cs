@@ -144,6 +144,8 @@ namespace GServer.Tests
             Dictionary<string, string> map = new Dictionary<string, string> { { "a", "1" }, { "b", "two, with: marks" } };
             Assert.Equal(map, GConvert.JsonToDictionary(GConvert.DictionaryToJson(map)));
             Assert.Equal(new Dictionary<string, string> { { "a", "1" }, { "b", "2" } }, GConvert.HttpPostToDictionary("a=1&b=2&"));
+            Assert.Equal(new Dictionary<string, string> { { "name", "Ann" }, { "note", "" } }, GConvert.HttpPostToDictionary("name=Ann&note="));
+            Assert.Equal(new Dictionary<string, string> { { "q", "" } }, GConvert.HttpPostToDictionary("q="));
         }
 
         static void roundTrip<T>(T value)
