@@ -228,10 +228,7 @@ namespace GServer.Tests
                 client.Connect(Host, port);
                 Thread.Sleep(300);
                 using (StandInServer server = new StandInServer(port))
-                {
                     Assert.True(Wait.Until(() => notices.Connects.Count == 1 && client.Connected, 10000));
-                    End(client, notices);
-                }
             }
             finally
             {
