@@ -25,9 +25,7 @@ namespace GServer
 		public string[] GetKeys()
 		{
 			string[] keys = new string[Count];
-			// A byte counter caps this at 255 keys; past that it wraps and overwrites earlier
-			// slots.
-			byte index = 0;
+			int index = 0;
 			foreach (KeyValuePair<string, string> kvp in this)
 			{
 				keys[index] = kvp.Key;
@@ -151,8 +149,7 @@ namespace GServer
 		public string[] GetSections()
 		{
 			string[] sections = new string[Count];
-			// Same 255 limit as GIniSection.GetKeys.
-			byte index = 0;
+			int index = 0;
 			foreach (KeyValuePair<string, GIniSection> kvp in this)
 			{
 				sections[index] = kvp.Key;

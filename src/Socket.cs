@@ -18,7 +18,7 @@ namespace GServer
 		{
 			// Missing keys return default(TValue) instead of throwing, so a stored default cannot
 			// be told apart from an absent key here.
-			get { return globalList == null || !globalList.ContainsKey(key) ? default(TValue) : globalList[key]; }
+			get { Dictionary<TKey, TValue> list = globalList; return list == null || !list.ContainsKey(key) ? default(TValue) : list[key]; }
 			set { write(key, value); }
 		}
 
@@ -37,16 +37,15 @@ namespace GServer
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return globalList.GetEnumerator(); }
 		IEnumerator<KeyValuePair<TKey, TValue>> IEnumerable<KeyValuePair<TKey, TValue>>.GetEnumerator() { return globalList.GetEnumerator(); }
 		/// <summary>
-		/// Clear and Remove swap the reference without taking writeLocker, so they can interleave
-		/// with write and a concurrent change may be lost.
+		/// Clear and Remove swap the reference under writeLocker, as write does, so no concurrent
+		/// change is lost.
 		/// </summary>
-		public void Clear() { System.Threading.Interlocked.Exchange<Dictionary<TKey, TValue>>(ref globalList, new Dictionary<TKey, TValue>()); }
+		public void Clear() { lock (writeLocker) System.Threading.Interlocked.Exchange<Dictionary<TKey, TValue>>(ref globalList, new Dictionary<TKey, TValue>()); }
 		public bool ContainsKey(TKey key) { return globalList.ContainsKey(key); }
 		public bool ContainsValue(TValue value) { return globalList.ContainsValue(value); }
 		public bool Remove(TKey key)
 		{
-			// The check and the copy read globalList separately, so another writer's swap may land
-			// between them.
+			lock (writeLocker)
 			if (globalList.ContainsKey(key))
 			{
 				Dictionary<TKey, TValue> newList = new Dictionary<TKey, TValue>(globalList);
@@ -72,7 +71,7 @@ namespace GServer
 		{
 			// An index at or past Count returns default(TValue); a negative index still reaches
 			// List and throws.
-			get { return globalList == null || globalList.Count <= i ? default(TValue) : globalList[i]; }
+			get { List<TValue> list = globalList; return list == null || list.Count <= i ? default(TValue) : list[i]; }
 			set { write(i, value); }
 		}
 
@@ -118,11 +117,12 @@ namespace GServer
 		}
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return globalList.GetEnumerator(); }
 		IEnumerator<TValue> IEnumerable<TValue>.GetEnumerator() { return globalList.GetEnumerator(); }
-		public void Clear() { System.Threading.Interlocked.Exchange<List<TValue>>(ref globalList, new List<TValue>()); }
+		public void Clear() { lock (writeLocker) System.Threading.Interlocked.Exchange<List<TValue>>(ref globalList, new List<TValue>()); }
 		public bool Contains(TValue value) { return globalList.Contains(value); }
 		public bool Remove(TValue value)
 		{
 			// Remove(value) drops only the first equal item, as List.Remove does.
+			lock (writeLocker)
 			if (globalList.IndexOf(value) > -1)
 			{
 				List<TValue> newList = new List<TValue>(globalList);
@@ -135,6 +135,7 @@ namespace GServer
 		}
 		public bool Remove(int index)
 		{
+			lock (writeLocker)
 			if (index < globalList.Count)
 			{
 				List<TValue> newList = new List<TValue>(globalList);
@@ -182,7 +183,7 @@ namespace GServer
 
 		protected virtual void Dispose(bool disposing)
 		{
-			if (disposing)
+			if (disposing && bufferList != null)
 			{
 				foreach (byte[] b in bufferList)
 				{
@@ -200,19 +201,21 @@ namespace GServer
 
 		void addBuffer(byte[] b, int pos)
 		{
+		fill:
 			// Maps the byte position to a chunk and an offset, e.g. BufferSize 4, position 9:
 			// chunk 2, offset 1.
 			int bufferIndex = (int)Math.Truncate(position / (double)BufferSize);
 			int bufferPos = position - (bufferIndex * BufferSize);
 			while (bufferList.Count <= bufferIndex) bufferList.Add(GBufferManager.GetBuffer(BufferSize));
 			int freeSpace = BufferSize - bufferPos;
-			// If the bytes left do not fit in the current chunk, fill it and recurse for the rest;
-			// a string of length L recurses about L / BufferSize times.
+			// If the bytes left do not fit in the current chunk, fill it and go round for the rest,
+			// without recursion, so a string of length L takes about L / BufferSize rounds.
 			if (freeSpace < b.Length - pos)//need more to be copied
 			{
 				Buffer.BlockCopy(b, pos, bufferList[bufferIndex], bufferPos, freeSpace);
 				position += freeSpace;
-				addBuffer(b, pos + freeSpace);
+				pos += freeSpace;
+				goto fill;
 			}
 			else
 			{

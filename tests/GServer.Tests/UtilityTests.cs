@@ -101,6 +101,37 @@ namespace GServer.Tests
                 builder.Add(text);
                 Assert.Equal(text + text, builder.GetString());
             }
+            using (GStringBuilder builder = new GStringBuilder())
+            {
+                builder.Add(new string('y', 4 << 20));
+                Assert.Equal(4 << 20, builder.Length);
+            }
+        }
+
+        [Fact]
+        public void CollectionsKeepEveryWriteWhileAnotherThreadRemoves()
+        {
+            GTDictionary<int, int> map = new GTDictionary<int, int>();
+            GTList<string> list = new GTList<string>();
+            Thread remover = new Thread(() =>
+            {
+                for (int i = 0; i < 6000; i++)
+                {
+                    map[-1] = i;
+                    map.Remove(-1);
+                    list.Add("removed");
+                    list.Remove("removed");
+                }
+            });
+            remover.Start();
+            for (int i = 0; i < 6000; i++)
+            {
+                map[i] = i;
+                list.Add("kept");
+            }
+            remover.Join();
+            Assert.Equal(6000, map.Count(p => p.Key >= 0));
+            Assert.Equal(6000, list.Count(v => v == "kept"));
         }
 
         [Fact]
