@@ -43,7 +43,7 @@ namespace GServer
             // end-of-array path instead of throwing.
             if (File.Exists(fileName))
             {
-                using (FileStream fs = new FileStream(fileName, FileMode.Open))
+                using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                 {
                     Byte[] buff = new Byte[fs.Length];
                     // A single Read call is used, and its return count is not checked.

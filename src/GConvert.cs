@@ -10,9 +10,9 @@ namespace GServer
         #region Словари~
 
         /// <summary>
-        /// Builds a flat JSON object by string concatenation. Keys and values go in verbatim
-        /// between quotes, so a quote or backslash inside them is not escaped. Every value is
-        /// written as a JSON string, e.g. {a=1} gives {"a":"1"}. An empty map gives "{}".
+        /// Builds a flat JSON object by string concatenation. Keys and values go between quotes,
+        /// with a backslash before each quote or backslash inside them. Every value is written as
+        /// a JSON string, e.g. {a=1} gives {"a":"1"}. An empty map gives "{}".
         /// </summary>
         public static string DictionaryToJson(Dictionary<string, string> list)
         {
@@ -25,7 +25,7 @@ namespace GServer
                 {
                     res += ",";
                 }
-                res += "\"" + s.Key + "\":\"" + s.Value + "\"";
+                res += "\"" + s.Key.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\":\"" + (s.Value ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             }
             res += "}";
             return res;
@@ -137,7 +137,9 @@ namespace GServer
                 }
                 else if ((!t) && (!z) && ss[i] == '}')
                 {
-                    dd[str] = str2;
+                    // Nothing was read since '{' or ',' when a key is still expected, as in "{}".
+                    if (!task)
+                        dd[str] = str2;
                     str = "";
                     str2 = "";
                     task = false;
@@ -1421,7 +1423,7 @@ namespace GServer
         public static object StringToObject(string data, Type obj)
         {
             if (data == null || data == "")
-                return ToDefault((object)obj);
+                return ToDefault(obj.IsValueType ? Activator.CreateInstance(obj) : null);
             if (obj == typeof(int))
             {
                 return ToInt32(data);

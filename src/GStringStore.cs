@@ -32,8 +32,8 @@ namespace GServer
 						}
 						strbld.Add(info.Name);
 						strbld.Add("=");
-						// A null field value throws here.
-						string value = info.GetValue(obj).ToString();
+						// A null field value is written as "".
+						string value = Convert.ToString(info.GetValue(obj));
 
 						// The escape order must mirror Deserialize; a value that already holds
 						// "\61" or "\26" is read back as '=' or '&'.
@@ -66,7 +66,7 @@ namespace GServer
 					strbld.Add(pair.Key);
 					strbld.Add("=");
 
-					string value = pair.Value;
+					string value = pair.Value ?? "";
 
 					value = value.Replace("=", "\\61");
 					value = value.Replace("&", "\\26");
@@ -82,8 +82,9 @@ namespace GServer
 			if (string.IsNullOrEmpty(data))
 				return;
 			Type objType = obj.GetType();
-			// Splits on '&' only, once the leading "{" from Serialize is taken off.
-			string[] fields = data.TrimStart("{"[0]).Split("&"[0]);
+			// Splits on '&' only, once the leading "{" from Serialize is taken off; "{" alone, from an
+			// object with no fields, gives no field.
+			string[] fields = data.TrimStart("{"[0]).Split(new char[] { "&"[0] }, StringSplitOptions.RemoveEmptyEntries);
 			foreach (string field in fields)
 			{
 				// A field with no '=' makes IndexOf return -1 and Substring throw.
@@ -106,7 +107,7 @@ namespace GServer
 		{
 			if (string.IsNullOrEmpty(data))
 				return null;
-			string[] keys = data.TrimStart("{"[0]).Split("&"[0]);
+			string[] keys = data.TrimStart("{"[0]).Split(new char[] { "&"[0] }, StringSplitOptions.RemoveEmptyEntries);
 			using (GBufferWriter bw = new GBufferWriter())
 			{
 				bw.Write(keys.Length);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace GServer
 {
@@ -32,9 +33,9 @@ namespace GServer
 						strbld.Add("\"");
 						strbld.Add(info.Name);
 						strbld.Add("\":\"");
-						// Backslashes, control characters and null values are not handled; null
-						// throws.
-						string value = info.GetValue(obj).ToString();
+						// Backslashes and control characters are not handled; a null value is written
+						// as "".
+						string value = Convert.ToString(info.GetValue(obj));
 						strbld.Add(value.Replace("\"", "\\\""));
 						strbld.Add("\"");
 
@@ -64,7 +65,7 @@ namespace GServer
 					strbld.Add("\"");
 					strbld.Add(pair.Key);
 					strbld.Add("\":\"");
-					string value = pair.Value;
+					string value = pair.Value ?? "";
 					strbld.Add(value.Replace("\"", "\\\""));
 					strbld.Add("\"");
 
@@ -72,6 +73,15 @@ namespace GServer
 				strbld.Add("}");
 				return strbld.GetString();
 			}
+		}
+
+		/// <summary>
+		/// Splits the text inside the braces at each comma that starts a new "key": pair, so a comma
+		/// inside a value stays in it; empty braces give no pairs.
+		/// </summary>
+		private static string[] split(string data)
+		{
+			return data.Trim() == "" ? new string[0] : Regex.Split(data, ",(?=\\s*\"[^\"]*\"\\s*:)");
 		}
 
 		/// <summary>
@@ -89,11 +99,10 @@ namespace GServer
 			if (string.IsNullOrEmpty(data))
 				return;
 			Type objType = obj.GetType();
-			// Splitting on ',' means values holding commas or nested objects break into wrong
-			// fields.
+			// Nested objects still break into wrong fields.
 			string data2 = data.TrimStart("{"[0]);
 			data2 = data2.TrimEnd("}"[0]);
-			string[] fields = data2.Split(","[0]);
+			string[] fields = split(data2);
 			foreach (string field in fields)
 			{
 				string key = field.Substring(0, field.IndexOf(":"));
@@ -117,7 +126,7 @@ namespace GServer
 				return null;
 			string data2 = data.TrimStart("{"[0]);
 			data2 = data2.TrimEnd("}"[0]);
-			string[] keys = data2.Split(","[0]);
+			string[] keys = split(data2);
 			using (GBufferWriter bw = new GBufferWriter())
 			{
 				bw.Write(keys.Length);
@@ -145,7 +154,7 @@ namespace GServer
 				return null;
 			string data2 = data.TrimStart("{"[0]);
 			data2 = data2.TrimEnd("}"[0]);
-			string[] keys = data2.Split(","[0]);
+			string[] keys = split(data2);
 			Dictionary<string, string> dictionary = new Dictionary<string, string>();
 			using (GBufferWriter bw = new GBufferWriter())
 			{
@@ -231,6 +240,10 @@ namespace GServer
 			{
 				for (int i = 0; i < ObjectList.Count; i++)
 				{
+					// A child with no entries gives "" and is left out, separator and all.
+					string child = ObjectList[i].GetString();
+					if (child == "")
+						continue;
 					// The last character tells whether anything was written yet, so the first
 					// entry gets " " instead of ", ".
 					if (json[json.Length - 1] != "{"[0])
@@ -241,7 +254,7 @@ namespace GServer
 					{
 						json += " ";
 					}
-					json += ObjectList[i].GetString();
+					json += child;
 				}
 			}
 			if (FieldList != null && FieldList.Count > 0)
@@ -259,14 +272,14 @@ namespace GServer
 					if (pair.Value != null && pair.Value != "")
 					{
 						// Values starting with '[' or '{' are inserted raw as nested JSON; other
-						// values are quoted without any escaping.
+						// values are quoted, with backslashes and quotes escaped.
 						if (pair.Value[0] == "["[0] || pair.Value[0] == "{"[0])
 						{
 							json += "\"" + pair.Key + "\": " + pair.Value;
 						}
 						else
 						{
-							json += "\"" + pair.Key + "\": \"" + pair.Value + "\"";
+							json += "\"" + pair.Key + "\": \"" + pair.Value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 						}
 					}
 					else
@@ -276,8 +289,7 @@ namespace GServer
 				}
 			}
 
-			// An object with no entries yields "" rather than "{}", and a named child then leaves
-			// a dangling comma in its parent.
+			// An object with no entries yields "" rather than "{}"; its parent leaves it out.
 			if (json[json.Length - 1] == "{"[0])
 			{
 				return "";
@@ -377,6 +389,9 @@ namespace GServer
 			{
 				for (int i = 0; i < ObjectList.Count; i++)
 				{
+					string child = ObjectList[i].GetString();
+					if (child == "")
+						continue;
 					if (json[json.Length - 1] != "["[0])
 					{
 						json += ", ";
@@ -385,7 +400,7 @@ namespace GServer
 					{
 						json += " ";
 					}
-					json += ObjectList[i].GetString();
+					json += child;
 				}
 			}
 

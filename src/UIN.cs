@@ -202,9 +202,10 @@ namespace GServer
             return uin1.uin == uin2.uin;
         }
         /// <summary>
-        /// Null, "", "0" and strings under 5 chars give EmptyUin. Decimal parsing is tried first.
-        /// If it yields 0, the string is left-padded to 16 chars, braces and hyphens are removed,
-        /// and the first 16 hex digits are read. Example: "12345" reads as decimal 12345, while
+        /// Null, "", "0" and strings under 5 chars give EmptyUin. Decimal parsing is tried first,
+        /// except on 16 chars, the ToString form, which is always hex. If it yields 0, the string is
+        /// left-padded to 16 chars, braces and hyphens are removed, and the first 16 hex digits (all
+        /// that are left, if fewer) are read. Example: "12345" reads as decimal 12345, while
         /// "ABCDE" becomes "00000000000ABCDE", i.e. 0xABCDE. A failed hex parse leaves 0.
         /// </summary>
         public static UIN LoadFromString(string s)
@@ -212,7 +213,8 @@ namespace GServer
             if (s != null && s != "" && s != "0" && s.Length >= 5)
             {
                 ulong u1 = 0;
-                UInt64.TryParse(s, out u1);
+                if (s.Length != 16)
+                    UInt64.TryParse(s, out u1);
                 if (u1 == 0 && s.Length > 4 && s.Length < 16)
                 {
                     //Дополним до 16 наших симоволов
@@ -223,7 +225,7 @@ namespace GServer
                     s = s.Replace("{", "");
                     s = s.Replace("}", "");
                     s = s.Replace("-", "");
-                    s = s.Substring(0, 16);
+                    s = s.Substring(0, Math.Min(16, s.Length));
                     
                     UInt64.TryParse(s, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.CurrentCulture, out u1);
                 }

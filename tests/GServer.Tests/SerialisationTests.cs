@@ -134,6 +134,7 @@ namespace GServer.Tests
             roundTrip(SomeGuid);
             Assert.Equal(SomeGuid, GConvert.StringToObject(SomeGuid.ToString(), typeof(Guid)));
             Assert.Equal(SomeGuid, GConvert.StringToObject(SomeGuid.ToString(), Guid.Empty));
+            Assert.Equal(0, GConvert.StringToObject("", typeof(int)));
 
             List<UIN> uins = new List<UIN> { SomeUin, UIN.EmptyUin, UIN.NewUin };
             Assert.Equal(uins, GConvert.ToList<UIN>(GConvert.GetBytes(uins)));
@@ -141,8 +142,9 @@ namespace GServer.Tests
             Assert.Equal(texts, GConvert.ToList<string>(GConvert.GetBytes(texts)));
             Assert.Equal(new[] { "x", "yz" }, GConvert.ToStringArray(GConvert.GetBytes(new[] { "x", "yz" })));
 
-            Dictionary<string, string> map = new Dictionary<string, string> { { "a", "1" }, { "b", "two, with: marks" } };
+            Dictionary<string, string> map = new Dictionary<string, string> { { "a", "1" }, { "b", "two, with: marks" }, { "path \"c\"", "C:\\dir \"q\"" } };
             Assert.Equal(map, GConvert.JsonToDictionary(GConvert.DictionaryToJson(map)));
+            Assert.Empty(GConvert.JsonToDictionary(GConvert.DictionaryToJson(new Dictionary<string, string>())));
             Assert.Equal(new Dictionary<string, string> { { "a", "1" }, { "b", "2" } }, GConvert.HttpPostToDictionary("a=1&b=2&"));
             Assert.Equal(new Dictionary<string, string> { { "name", "Ann" }, { "note", "" } }, GConvert.HttpPostToDictionary("name=Ann&note="));
             Assert.Equal(new Dictionary<string, string> { { "q", "" } }, GConvert.HttpPostToDictionary("q="));
@@ -167,7 +169,7 @@ namespace GServer.Tests
 
         static Record record()
         {
-            return new Record { Id = 11, Name = "he said \"ok\"", Note = "a=b&c", Key = SomeGuid, Owner = SomeUin, Active = true };
+            return new Record { Id = 11, Name = "he said \"ok\", twice", Note = "a=b&c", Key = SomeGuid, Owner = SomeUin, Active = true };
         }
 
         static void sameRecord(Record expected, Record actual)
@@ -202,16 +204,23 @@ namespace GServer.Tests
             Record read = new Record();
             GJson.Deserialize(GJson.Serialize(record()), read);
             sameRecord(record(), read);
+            read = new Record();
+            GJson.Deserialize(GJson.Serialize(new Record()), read);
+            sameRecord(new Record(), read);
+            GJson.Deserialize(GJson.Serialize(new object()), new object());
 
-            Dictionary<string, string> map = new Dictionary<string, string> { { "first", "1" }, { "quote", "ends in \"" } };
+            Dictionary<string, string> map = new Dictionary<string, string> { { "first", "1, 2" }, { "quote", "ends in \"" } };
             Assert.Equal(map, GJson.GetDictionary(GJson.Serialize(map)));
-            Assert.Equal(new[] { "first", "1", "quote", "ends in \"" }, unpack(GJson.GetDictionaryPacked(GJson.Serialize(map))));
+            Assert.Equal(new[] { "first", "1, 2", "quote", "ends in \"" }, unpack(GJson.GetDictionaryPacked(GJson.Serialize(map))));
+            Assert.Equal("", GJson.GetDictionary(GJson.Serialize(new Dictionary<string, string> { { "none", null } }))["none"]);
+            Assert.Empty(GJson.GetDictionary("{}"));
 
             using (GJsonCommand command = new GJsonCommand())
             {
+                command.AddObject("Empty");
                 command.AddComField("Name", "ComSocketTest");
-                command.AddErrorField("Code", "7");
-                Assert.Equal("{ \"Command\": { \"Name\": \"ComSocketTest\"}, \"Error\": { \"Code\": \"7\"}}", command.GetString());
+                command.AddErrorField("Text", "no \"C:\\dir\"");
+                Assert.Equal("{ \"Command\": { \"Name\": \"ComSocketTest\"}, \"Error\": { \"Text\": \"no \\\"C:\\\\dir\\\"\"}}", command.GetString());
             }
             using (GJsonList list = new GJsonList("items"))
             {
@@ -227,9 +236,13 @@ namespace GServer.Tests
             Record read = new Record();
             GStringStore.Deserialize(GStringStore.Serialize(record()), read);
             sameRecord(record(), read);
+            read = new Record();
+            GStringStore.Deserialize(GStringStore.Serialize(new Record()), read);
+            sameRecord(new Record(), read);
+            GStringStore.Deserialize(GStringStore.Serialize(new object()), new object());
 
-            Dictionary<string, string> map = new Dictionary<string, string> { { "map", "a=1" }, { "next", "x&y" } };
-            Assert.Equal(new[] { "map", "a=1", "next", "x&y" }, unpack(GStringStore.GetDictionaryPacked(GStringStore.Serialize(map))));
+            Dictionary<string, string> map = new Dictionary<string, string> { { "map", "a=1" }, { "next", "x&y" }, { "none", null } };
+            Assert.Equal(new[] { "map", "a=1", "next", "x&y", "none", "" }, unpack(GStringStore.GetDictionaryPacked(GStringStore.Serialize(map))));
         }
     }
 }

@@ -36,6 +36,9 @@ namespace GServer.Tests
             Assert.Equal(12345UL, BitConverter.ToUInt64(UIN.LoadFromString("12345").GetBytes(), 0));
             Assert.Equal("1A2B3C4D5E6F7081", UIN.LoadFromString("{1A2B3C4D-5E6F-7081-92A3-B4C5D6E7F809}").ToString());
             Assert.Equal(UIN.EmptyUin, UIN.LoadFromString("0"));
+            UIN digits = (UIN)0x0000000000012345L;
+            Assert.Equal(digits, UIN.LoadFromString(digits.ToString()));
+            Assert.Equal("0000000000ABCDEF", UIN.LoadFromString("AB-CD-EF").ToString());
         }
 
         [Fact]
