@@ -1174,14 +1174,14 @@ namespace GServer
         }
 
         /// <summary>
-        /// Only double quotes are escaped. The keys are the lower-case field names that the
-        /// dictionary form of FillCommand reads.
+        /// Backslashes and double quotes are escaped. The keys are the lower-case field names that
+        /// the dictionary form of FillCommand reads.
         /// </summary>
         public string BuildToString()
         {
             string com = "";
             com = com + "{";
-            com = com + "\"filename\":\"" + FileName.Replace("\"", "\\\"") + "\"";
+            com = com + "\"filename\":\"" + (FileName ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             com = com + ",\"clientid\":\"" + ClientID.ToString().Replace("\"", "\\\"") + "\"";
             com = com + "}";
             return com;

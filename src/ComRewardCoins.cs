@@ -352,9 +352,9 @@ namespace GServer
 				this.PlayerId = "";
 			}
 			string s = "{";
-			// Only double quotes are escaped. Both values are written as JSON strings, so the
-			// count appears as e.g. "coinscount":"25".
-			s += "\"playerid\":\"" + this.PlayerId.Replace("\"", "\\\"") + "\"";
+			// Backslashes and double quotes are escaped. Both values are written as JSON strings, so
+			// the count appears as e.g. "coinscount":"25".
+			s += "\"playerid\":\"" + this.PlayerId.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 			s += ",\"coinscount\":\"" + this.CoinsCount.ToString().Replace("\"", "\\\"") + "\"";
 			s += "}";
 			return s;

@@ -432,7 +432,7 @@ namespace GServer
         }
         /// <summary>
         /// Hand-built JSON in which every value, including numbers and booleans, is a quoted
-        /// string. Only double quotes are escaped.
+        /// string. Backslashes and double quotes are escaped.
         /// </summary>
         public string BuildToString()
         {
@@ -443,11 +443,11 @@ namespace GServer
             str = str + ",\"objectid\":\"" + ObjectID.ToString().Replace("\"", "\\\"") + "\"";
             str = str + ",\"logined\":\"" + Logined.ToString().Replace("\"", "\\\"") + "\"";
             str = str + ",\"connecttick\":\"" + ConnectTick.ToString().Replace("\"", "\\\"") + "\"";
-            // Name and PeerIP are used directly without ToString, so they must be non-null here.
-            str = str + ",\"name\":\"" + Name.Replace("\"", "\\\"") + "\"";
+            // Name and PeerIP are used without ToString; null is written as empty text.
+            str = str + ",\"name\":\"" + (Name ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             str = str + ",\"status\":\"" + Status.ToString().Replace("\"", "\\\"") + "\"";
             str = str + ",\"level\":\"" + Level.ToString().Replace("\"", "\\\"") + "\"";
-            str = str + ",\"peerip\":\"" + PeerIP.Replace("\"", "\\\"") + "\"";
+            str = str + ",\"peerip\":\"" + (PeerIP ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             str = str + ",\"peerport\":\"" + PeerPort.ToString().Replace("\"", "\\\"") + "\"";
             str += "}";
             return str;

@@ -356,19 +356,19 @@ namespace GServer
             return null;
         }
         /// <summary>
-        /// All values are emitted as quoted strings with only double quotes escaped. The string
-        /// fields are used directly and must be non-null.
+        /// All values are emitted as quoted strings with backslashes and double quotes escaped. A
+        /// null string is written as empty text, and the byte[] fields as hex.
         /// </summary>
         public string BuildToString()
         {
             string str = "{";
             
-            str = str + "\"filename\":\"" + FileName.Replace("\"", "\\\"") + "\"";
-            str = str + ",\"paramdictionary\":\"" + ParamDictionary.ToString().Replace("\"", "\\\"") + "\"";
-            str = str + ",\"body\":\"" + Body.Replace("\"", "\\\"") + "\"";
-            str = str + ",\"headerdictionary\":\"" + HeaderDictionary.ToString().Replace("\"", "\\\"") + "\"";
-            str = str + ",\"sessionid\":\"" + SessionID.Replace("\"", "\\\"") + "\"";
-            str = str + ",\"pcid\":\"" + PCID.Replace("\"", "\\\"") + "\"";
+            str = str + "\"filename\":\"" + (FileName ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            str = str + ",\"paramdictionary\":\"" + GConvert.ToString(ParamDictionary, "byte[]") + "\"";
+            str = str + ",\"body\":\"" + (Body ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            str = str + ",\"headerdictionary\":\"" + GConvert.ToString(HeaderDictionary, "byte[]") + "\"";
+            str = str + ",\"sessionid\":\"" + (SessionID ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            str = str + ",\"pcid\":\"" + (PCID ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             str += "}";
             return str;
         }

@@ -393,11 +393,11 @@ namespace GServer
         {
             string json = "{";
             // This throws on a null IP or HostName, as left by a default or short-filled command.
-            json += "\"ip\":\"" + this.IP.Replace("\"", "\\\"") + "\"";
+            json += "\"ip\":\"" + (this.IP ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             // The port is written quoted, for example "port":"80".
             json += ",\"port\":\"" + this.Port.ToString().Replace("\"", "\\\"") + "\"";
             json += ",\"hostid\":\"" + this.HostID.ToString().Replace("\"", "\\\"") + "\"";
-            json += ",\"hostname\":\"" + this.HostName.Replace("\"", "\\\"") + "\"";
+            json += ",\"hostname\":\"" + (this.HostName ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             json += "}";
             return json;
         }

@@ -402,12 +402,12 @@ namespace GServer
             string json = "{";
             // This throws when IP is null, which is the case for a default or short-filled
             // command. The same applies to HostName below.
-            json += "\"ip\":\"" + this.IP.Replace("\"", "\\\"") + "\"";
+            json += "\"ip\":\"" + (this.IP ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             // Port is emitted as a quoted string, for example "port":"8080", and not as a JSON
             // number.
             json += ",\"port\":\"" + this.Port.ToString().Replace("\"", "\\\"") + "\"";
             json += ",\"hostid\":\"" + this.HostID.ToString().Replace("\"", "\\\"") + "\"";
-            json += ",\"hostname\":\"" + this.HostName.Replace("\"", "\\\"") + "\"";
+            json += ",\"hostname\":\"" + (this.HostName ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             json += "}";
             return json;
         }

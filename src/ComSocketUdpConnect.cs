@@ -282,9 +282,9 @@ namespace GServer
 		public string BuildToString()
 		{
 			string line = "{";
-			// A null Address throws here. Only double quotes are escaped, and the port is written
-			// as a quoted string, not as a number.
-			line += "\"address\":\"" + this.Address.Replace("\"", "\\\"") + "\"";
+			// A null Address is written as empty text. Backslashes and double quotes are escaped,
+			// and the port is written as a quoted string, not as a number.
+			line += "\"address\":\"" + (this.Address ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 			line += ",\"port\":\"" + this.Port.ToString().Replace("\"", "\\\"") + "\"";
 			line += "}";
 			return line;

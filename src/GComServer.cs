@@ -139,15 +139,16 @@ namespace GServer
 		}
 		public string BuildToString() 
 		{
-			// Double quotes inside values are escaped with a backslash so they do not end the JSON
-			// string early; other characters are written as they are.
+			// Backslashes and double quotes inside values are escaped with a backslash so they do not
+			// end the JSON string early; other characters are written as they are, and the byte[]
+			// fields as hex.
 			string text="{";
-			text+="\"body\":\""+Body.Replace("\"", "\\\"")+"\"";
-			text+=",\"data\":\""+Data.Replace("\"", "\\\"")+"\"";
-			text+=",\"paramdictionary\":\""+ParamDictionary.ToString().Replace("\"", "\\\"")+"\"";
-			text+=",\"headerdictionary\":\""+HeaderDictionary.ToString().Replace("\"", "\\\"")+"\"";
-			text+=",\"sessionid\":\""+SessionID.Replace("\"", "\\\"")+"\"";
-			text+=",\"pcid\":\""+PCID.Replace("\"", "\\\"")+"\"";
+			text+="\"body\":\""+(Body ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"")+"\"";
+			text+=",\"data\":\""+(Data ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"")+"\"";
+			text+=",\"paramdictionary\":\""+GConvert.ToString(ParamDictionary, "byte[]")+"\"";
+			text+=",\"headerdictionary\":\""+GConvert.ToString(HeaderDictionary, "byte[]")+"\"";
+			text+=",\"sessionid\":\""+(SessionID ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"")+"\"";
+			text+=",\"pcid\":\""+(PCID ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"")+"\"";
 			text+="}";
 			return text;
 		}
@@ -300,7 +301,7 @@ namespace GServer
 		public string BuildToString() 
 		{
 			string text="{";
-			text+="\"body\":\""+Body.Replace("\"", "\\\"")+"\"";
+			text+="\"body\":\""+(Body ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"")+"\"";
 			text+="}";
 			return text;
 		}
@@ -439,9 +440,9 @@ namespace GServer
 		public string BuildToString() 
 		{
 			string text="{";
-			text+="\"headerdictionary\":\""+HeaderDictionary.ToString().Replace("\"", "\\\"")+"\"";
-			text+=",\"body\":\""+Body.Replace("\"", "\\\"")+"\"";
-			text+=",\"bodydictionary\":\""+BodyDictionary.ToString().Replace("\"", "\\\"")+"\"";
+			text+="\"headerdictionary\":\""+GConvert.ToString(HeaderDictionary, "byte[]")+"\"";
+			text+=",\"body\":\""+(Body ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"")+"\"";
+			text+=",\"bodydictionary\":\""+GConvert.ToString(BodyDictionary, "byte[]")+"\"";
 			text+="}";
 			return text;
 		}

@@ -216,8 +216,8 @@ namespace GServer
 		public string BuildToString()
 		{
 			string strBuild = "{";
-			strBuild += "\"sessionid\":\"" + SessionID.Replace("\"", "\\\"") + "\"";
-			strBuild += ",\"pcid\":\"" + PCID.Replace("\"", "\\\"") + "\"";
+			strBuild += "\"sessionid\":\"" + (SessionID ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+			strBuild += ",\"pcid\":\"" + (PCID ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 			strBuild += "}";
 			return strBuild;
 		}
@@ -464,8 +464,8 @@ namespace GServer
 		public string BuildToString()
 		{
 			string strBuild = "{";
-			strBuild += "\"sessionid\":\"" + SessionID.Replace("\"", "\\\"") + "\"";
-			strBuild += ",\"pcid\":\"" + PCID.Replace("\"", "\\\"") + "\"";
+			strBuild += "\"sessionid\":\"" + (SessionID ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+			strBuild += ",\"pcid\":\"" + (PCID ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 			strBuild += "}";
 			return strBuild;
 		}
@@ -712,8 +712,8 @@ namespace GServer
 		public string BuildToString()
 		{
 			string strBuild = "{";
-			strBuild += "\"sessionid\":\"" + SessionID.Replace("\"", "\\\"") + "\"";
-			strBuild += ",\"pcid\":\"" + PCID.Replace("\"", "\\\"") + "\"";
+			strBuild += "\"sessionid\":\"" + (SessionID ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+			strBuild += ",\"pcid\":\"" + (PCID ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 			strBuild += "}";
 			return strBuild;
 		}

@@ -217,8 +217,8 @@ namespace GServer
             }
             string ret = "{";
 
-            ret += "\"playerid\":\"" + PlayerId.Replace("\"", "\\\"") + "\"";
-            ret += ",\"playerpwd\":\"" + PlayerPwd.Replace("\"", "\\\"") + "\"";
+            ret += "\"playerid\":\"" + (PlayerId ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            ret += ",\"playerpwd\":\"" + (PlayerPwd ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
             ret += "}";
 
@@ -488,10 +488,10 @@ namespace GServer
             }
             string ret = "{";
 
-            ret += "\"playerid\":\"" + PlayerId.Replace("\"", "\\\"") + "\"";
-            ret += ",\"playerpwd\":\"" + PlayerPwd.Replace("\"", "\\\"") + "\"";
+            ret += "\"playerid\":\"" + (PlayerId ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            ret += ",\"playerpwd\":\"" + (PlayerPwd ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             ret += ",\"playermoney\":\"" + PlayerMoney.ToString().Replace("\"", "\\\"") + "\"";
-            ret += ",\"playerleveldata\":\"" + PlayerLevelData.Replace("\"", "\\\"") + "\"";
+            ret += ",\"playerleveldata\":\"" + (PlayerLevelData ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
             ret += "}";
 
@@ -733,7 +733,7 @@ namespace GServer
             }
             string ret = "{";
 
-            ret += "\"playerid\":\"" + PlayerId.Replace("\"", "\\\"") + "\"";
+            ret += "\"playerid\":\"" + (PlayerId ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             ret += ",\"playermoney\":\"" + PlayerMoney.ToString().Replace("\"", "\\\"") + "\"";
 
             ret += "}";

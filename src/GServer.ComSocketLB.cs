@@ -319,7 +319,7 @@ namespace GServer
         {
             string ss = "{";
             // A null IP becomes empty text. Port is written as a quoted string, not a number.
-            ss += "\"ip\":\"" + (this.IP ?? "").Replace("\"", "\\\"") + "\"";
+            ss += "\"ip\":\"" + (this.IP ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             ss += ",\"port\":\"" + this.Port.ToString().Replace("\"", "\\\"") + "\"";
             ss += "}";
             return ss;

@@ -379,11 +379,11 @@ namespace GServer
         public string BuildToString()
         {
             string ss = "{";
-            // A null string is written as empty text. Only double quotes are escaped, and all
-            // values, including the ints, are written as quoted strings.
-            ss += "\"str1\":\"" + (this.Str1 ?? "").Replace("\"", "\\\"") + "\"";
-            ss += ",\"str2\":\"" + (this.Str2 ?? "").Replace("\"", "\\\"") + "\"";
-            ss += ",\"str3\":\"" + (this.Str3 ?? "").Replace("\"", "\\\"") + "\"";
+            // A null string is written as empty text. Backslashes and double quotes are escaped, and
+            // all values, including the ints, are written as quoted strings.
+            ss += "\"str1\":\"" + (this.Str1 ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            ss += ",\"str2\":\"" + (this.Str2 ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            ss += ",\"str3\":\"" + (this.Str3 ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             ss += ",\"int1\":\"" + this.Int1.ToString().Replace("\"", "\\\"") + "\"";
             ss += ",\"int2\":\"" + this.Int2.ToString().Replace("\"", "\\\"") + "\"";
             ss += ",\"int3\":\"" + this.Int3.ToString().Replace("\"", "\\\"") + "\"";

@@ -336,8 +336,8 @@ namespace GServer
         public string BuildToString()
         {
             string ret = "{";
-            ret = (ret + ("\"filename\":\"" + (FileName.Replace("\"", "\\\"") + "\"")));
-            ret = (ret + ("," + ("\"filedata\":\"" + (FileData.ToString().Replace("\"", "\\\"") + "\""))));
+            ret = (ret + ("\"filename\":\"" + ((FileName ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")));
+            ret = (ret + ("," + ("\"filedata\":\"" + (GConvert.ToString(FileData, "byte[]") + "\""))));
             ret = (ret + ("," + ("\"clientid\":\"" + (ClientID.ToString().Replace("\"", "\\\"") + "\""))));
             ret += ("}");
             return ret;
@@ -647,7 +647,7 @@ namespace GServer
         public string BuildToString()
         {
             string ret = "{";
-            ret = (ret + ("\"filename\":\"" + (FileName.Replace("\"", "\\\"") + "\"")));
+            ret = (ret + ("\"filename\":\"" + ((FileName ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")));
             ret += ("}");
             return ret;
         }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 
 namespace GServer.Tests
@@ -18,7 +20,11 @@ namespace GServer.Tests
             Assert.Equal(com.GetFieldNameList().Length, com.GetFieldValueList("true", "false").Length);
             Sample.SameFields(com, com.FillCommand(com.GetFieldValueList("true", "false")), false, false);
 
-            Sample.SameFields(com, com.FillCommand(GConvert.JsonToDictionary(com.BuildToString())), false, false);
+            Dictionary<string, string> json = GConvert.JsonToDictionary(com.BuildToString());
+            Sample.SameFields(com, com.FillCommand(json), false, false);
+            foreach (FieldInfo f in type.GetFields().Where(f => f.FieldType == typeof(byte[])))
+                Assert.Equal(BitConverter.ToString((byte[])f.GetValue(com)).Replace("-", ""), json[f.Name.ToLower()]);
+            Assert.StartsWith("{", ((IGCommand)Activator.CreateInstance(type)).BuildToString());
         }
 
         [Fact]

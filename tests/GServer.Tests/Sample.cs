@@ -31,7 +31,7 @@ namespace GServer.Tests
             foreach (FieldInfo f in fields(type))
             {
                 n++;
-                if (f.FieldType == typeof(string)) f.SetValue(com, "value " + n + " of " + f.Name);
+                if (f.FieldType == typeof(string)) f.SetValue(com, "value " + n + " of \"" + f.Name + "\" in C:\\dir");
                 else if (f.FieldType == typeof(int)) f.SetValue(com, 1000 + n);
                 else if (f.FieldType == typeof(bool)) f.SetValue(com, true);
                 else if (f.FieldType == typeof(UIN)) f.SetValue(com, (UIN)(0x1A2B3C4D5E6F0000L + n));
