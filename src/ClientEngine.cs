@@ -33,7 +33,8 @@ namespace GServer
 
         private static Dictionary<UIN, string> comName = new Dictionary<UIN, string>();
 
-        public static Dictionary<UIN, IGCommand> ComList = new Dictionary<UIN, IGCommand>();
+        // Copy-on-write, as socket threads read it in Execute while handlers are added and removed.
+        public static GTDictionary<UIN, IGCommand> ComList = new GTDictionary<UIN, IGCommand>();
         public static Dictionary<string, IGCommand> ComNameList = new Dictionary<string, IGCommand>();
 
         /// <summary>
@@ -814,9 +815,11 @@ namespace GServer
                         data = newData;
                         return true;
                     }
-                    // No header anywhere means the whole buffer is discarded, because none of its
-                    // bytes can start a frame.
-                    data = new byte[0];
+                    // No header anywhere means the buffer is discarded but for its last 7 bytes,
+                    // which may start a header that the next read completes.
+                    byte[] tail = new byte[headerBytes.Length - 1];
+                    Buffer.BlockCopy(data, data.Length - tail.Length, tail, 0, tail.Length);
+                    data = tail;
                 }
                 return false;
             }
@@ -849,6 +852,15 @@ namespace GServer
                     return false;
                 }
                 int LenData = BitConverter.ToInt32(data, 8);
+                // A negative length cannot belong to a frame, so that header is skipped and the next
+                // one looked for.
+                if (LenData < 0)
+                {
+                    byte[] rest = new byte[data.Length - 8];
+                    Buffer.BlockCopy(data, 8, rest, 0, rest.Length);
+                    data = rest;
+                    return HaveCommand(ref data, out com);
+                }
                 // An incomplete payload returns false and leaves the resynced buffer in place, so
                 // the caller can append more received bytes and retry.
                 if (LenData > data.Length - 12)
@@ -891,6 +903,13 @@ namespace GServer
                     return false;
                 }
                 int LenData = BitConverter.ToInt32(data, 8);
+                if (LenData < 0)
+                {
+                    byte[] rest = new byte[data.Length - 8];
+                    Buffer.BlockCopy(data, 8, rest, 0, rest.Length);
+                    data = rest;
+                    return GetCommand(ref data, out com);
+                }
                 if (LenData > data.Length - 12)
                 {
                     return false;

@@ -421,6 +421,8 @@ namespace GServer
 			    {
 				sock.Close();
 				Interlocked.Exchange<Socket>(ref sock, null);
+				// No completion will clear the flag, so it is cleared here.
+				Interlocked.Exchange(ref connecting, 0);
 				// Returns without storing the socket. The finally block still starts the ping
 				// timer, so later retries come from the timer.
 				return;

@@ -230,8 +230,7 @@ namespace GServer
 	    {
 		//старый сокет закроем
 		if (client.Client != null)
-		    if (client.Connected)
-			client.Close();
+		    client.Close();
 
 		//создаем сокет и подключаемся
 		client = new TcpClient(RemoteAddr.Address.ToString(), RemoteAddr.Port);
@@ -358,8 +357,9 @@ namespace GServer
 			}
 			else
 			{
-			    //запоминаем последнее время получения инфы
+			    //запоминаем последнее время получения инфы и обнуляем счетчик пингов
 			    Interlocked.Exchange(ref lastReadTick, GUtils.TickCount);
+			    Interlocked.Exchange(ref readPingCount, 0);
 
 			    //добавляем данные в буфер приема
 			    addData(readEventArgBuffer, count);

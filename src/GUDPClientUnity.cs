@@ -321,7 +321,7 @@ namespace GServer {
         public void InitReceive() {
             try {
                 if (_connected) {
-                    sendClient.BeginReceive(readEventArgCompleted, null);
+                    sendClient.BeginReceive(readEventArgCompleted, sendClient);
                 }
             }
             catch(Exception e) {
@@ -331,6 +331,10 @@ namespace GServer {
         private void readEventArgCompleted(IAsyncResult result) {
             try {
                 lock(readLocker) {
+                    // A receive begun on a client that a reconnect has since replaced is not ended
+                    // on the new one.
+                    if (result.AsyncState != sendClient)
+                        return;
                     if (sendClient.Client != null) {
                         try {
                             if (sendClient.Client.Connected == false) {
@@ -349,6 +353,7 @@ namespace GServer {
                         }
                         else {
                             Interlocked.Exchange(ref lastReadTick, GUtils.TickCount);
+                            Interlocked.Exchange(ref readPingCount, 0);
                             addData(data, data.Length);
                             lock(readLocker) {
                                 byte[] com;

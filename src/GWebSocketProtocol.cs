@@ -168,9 +168,45 @@ namespace GServer {
             }
             return -1;
         }
+        /// <summary>
+        /// hybi-07 and RFC 6455 clients send each text as a frame: FIN and opcode, the masked length
+        /// (7 bits, or 126 and 2 bytes, or 127 and 8 bytes), a 4-byte key, then the payload. The
+        /// first whole frame is replaced by its unmasked payload between 0 and 255, the form that
+        /// hybi-00 clients send; false while the frame is not whole yet.
+        /// </summary>
+        private static bool unmask(ref byte[] data) {
+            if (data.Length < 2) return false;
+            long len = data[1] & 0x7F;
+            int pos = 2;
+            if (len == 126) {
+                if (data.Length < 4) return false;
+                len = data[2] * 256 + data[3];
+                pos = 4;
+            }
+            else if (len == 127) {
+                if (data.Length < 10) return false;
+                len = 0;
+                for (int i = 2; i < 10; i++) len = len * 256 + data[i];
+                pos = 10;
+            }
+            int key = (data[1] & 0x80) != 0 ? pos : -1;
+            if (key > -1) pos += 4;
+            if (data.Length - pos < len) return false;
+            byte[] p = new byte[data.Length - pos + 2];
+            for (int i = 0; i < len; i++) {
+                p[i + 1] = (byte)(key > -1 ? data[pos + i] ^ data[key + i % 4] : data[pos + i]);
+            }
+            p[len + 1] = 255;
+            Array.Copy(data, pos + len, p, len + 2, data.Length - pos - len);
+            data = p;
+            return true;
+        }
         public static bool GetCommand(IGConnection client, ref byte[] data, out byte[] com, bool logined) {
             com = null;
             if (logined) {
+                if (data.Length > 0 && (data[0] & 0x80) != 0 && !unmask(ref data)) {
+                    return false;
+                }
                 string sz1 = Encoding.ASCII.GetString(data);
                 int i1 = GetFirstIndex(data);
                 int i2 = i1 > -1 ? GetLastIndex(data, i1 + 2) : -1;
@@ -228,13 +264,13 @@ namespace GServer {
             szTmp += "Connection: Upgrade\r\n";
             szTmp += "Sec-WebSocket-Accept: " + szHash + "\r\n";
             string szProt = "";
-            if (hd.ContainsKey("WebSocket-Protocol")) {
-                szProt = hd["WebSocket-Protocol"];
+            if (hd.ContainsKey("Sec-WebSocket-Protocol")) {
+                szProt = hd["Sec-WebSocket-Protocol"];
             }
-            else {
-                szProt = "*";
-            }
-            szTmp += "Sec-WebSocket-Protocol: " + szProt.Trim(' ') + "\r\n";
+            // A subprotocol is answered only when the client asked for one; a hybi-07 client fails
+            // the connection on any other.
+            if (szProt != "")
+                szTmp += "Sec-WebSocket-Protocol: " + szProt.Trim(' ') + "\r\n";
             szTmp += "\r\n";
 
             byte[] answerBytes = Encoding.ASCII.GetBytes(szTmp);
@@ -339,8 +375,8 @@ namespace GServer {
             string origin = "ws://" + hd["Host"] + szQ;
             szTmp += "Sec-WebSocket-Location: " + origin + "\r\n";
             string szProt = "";
-            if (hd.ContainsKey("WebSocket-Protocol")) {
-                szProt = hd["WebSocket-Protocol"];
+            if (hd.ContainsKey("Sec-WebSocket-Protocol")) {
+                szProt = hd["Sec-WebSocket-Protocol"];
             }
             else {
                 szProt = "*";

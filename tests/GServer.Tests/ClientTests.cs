@@ -225,6 +225,7 @@ namespace GServer.Tests
             Notices notices = new Notices(client);
             try
             {
+                client.Connect("::1", port);
                 client.Connect(Host, port);
                 Thread.Sleep(300);
                 using (StandInServer server = new StandInServer(port))

@@ -85,6 +85,15 @@ namespace GServer.Tests
             Assert.Equal(new[] { first, second }, commands);
             Assert.Empty(data);
 
+            byte[] negative = GProtocol.BuildPacket(first).Take(8).Concat(BitConverter.GetBytes(-5)).Concat(GProtocol.BuildPacket(second)).ToArray();
+            byte[] found;
+            data = negative;
+            Assert.True(GProtocol.HaveCommand(ref data, out found));
+            Assert.Equal(second, found);
+            data = negative;
+            Assert.True(GProtocol.GetCommand(ref data, out found));
+            Assert.Equal(second, found);
+
             GCommandPacket packet = new GCommandPacket();
             packet.AddCommand(new ComSocketTest { Str1 = "first", Int1 = 1 });
             packet.AddCommand(new ComSocketTest { Str1 = "second", Int1 = 2 });

@@ -43,7 +43,13 @@ namespace GServer.Tests
         {
             IGCommand com = Sample.Fill(type);
             byte[] frame = GWebSocketProtocol.BuildCommand(com);
-            byte[] data = frame.Concat(frame).ToArray();
+            // The same command as a masked text frame, as hybi-07 and RFC 6455 clients send it.
+            byte[] payload = com.Build(GProtocolType.WebSocket);
+            byte[] plain = GWebSocketProtocol.BuildPacket13(1, payload);
+            plain[1] |= 0x80;
+            byte[] key = { 0x37, 0xFA, 0x21, 0x3D };
+            byte[] masked = plain.Take(plain.Length - payload.Length).Concat(key).Concat(payload.Select((b, i) => (byte)(b ^ key[i % 4]))).ToArray();
+            byte[] data = frame.Concat(masked).ToArray();
             Connection connection = new Connection { Logined = true };
             for (int i = 0; i < 2; i++)
             {
@@ -80,11 +86,13 @@ namespace GServer.Tests
             string hybi07 = handshake("GET /chat HTTP/1.1\r\nHost: server.example.com\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
                 "Sec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\nSec-WebSocket-Version: 7\r\n\r\n");
             Assert.Contains("\r\nSec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK+xOo=\r\n", hybi07);
+            Assert.DoesNotContain("Sec-WebSocket-Protocol", hybi07);
 
             string hybi00 = handshake("GET /demo HTTP/1.1\r\nHost: example.com\r\nConnection: Upgrade\r\n" +
                 "Sec-WebSocket-Key2: 12998 5 Y3 1  .P00\r\nUpgrade: WebSocket\r\nSec-WebSocket-Key1: 4 @1  46546xW%0l 1 5\r\n" +
-                "Origin: http://example.com\r\n\r\n", Encoding.ASCII.GetBytes("^n:ds[4U"));
+                "Sec-WebSocket-Protocol: sample\r\nOrigin: http://example.com\r\n\r\n", Encoding.ASCII.GetBytes("^n:ds[4U"));
             Assert.Contains("\r\nSec-WebSocket-Location: ws://example.com/demo\r\n", hybi00);
+            Assert.Contains("\r\nSec-WebSocket-Protocol: sample\r\n", hybi00);
             Assert.EndsWith("\r\n\r\n8jKS'y:G*Co,Wxa-", hybi00);
 
             Assert.Null(handshake("GET /chat HTTP/1.1\r\nHost: server.example.com\r\nUpgrade: websocket\r\n\r\n"));
