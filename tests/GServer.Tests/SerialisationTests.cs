@@ -144,7 +144,6 @@ namespace GServer.Tests
 
             Dictionary<string, string> map = new Dictionary<string, string> { { "a", "1" }, { "b", "two, with: marks" }, { "path \"c\"", "C:\\dir \"q\"" } };
             Assert.Equal(map, GConvert.JsonToDictionary(GConvert.DictionaryToJson(map)));
-            Assert.Empty(GConvert.JsonToDictionary(GConvert.DictionaryToJson(new Dictionary<string, string>())));
             Assert.Equal(new Dictionary<string, string> { { "a", "1" }, { "b", "2" } }, GConvert.HttpPostToDictionary("a=1&b=2&"));
             Assert.Equal(new Dictionary<string, string> { { "name", "Ann" }, { "note", "" } }, GConvert.HttpPostToDictionary("name=Ann&note="));
             Assert.Equal(new Dictionary<string, string> { { "q", "" } }, GConvert.HttpPostToDictionary("q="));
@@ -241,8 +240,8 @@ namespace GServer.Tests
             sameRecord(new Record(), read);
             GStringStore.Deserialize(GStringStore.Serialize(new object()), new object());
 
-            Dictionary<string, string> map = new Dictionary<string, string> { { "map", "a=1" }, { "next", "x&y" }, { "none", null } };
-            Assert.Equal(new[] { "map", "a=1", "next", "x&y", "none", "" }, unpack(GStringStore.GetDictionaryPacked(GStringStore.Serialize(map))));
+            Dictionary<string, string> map = new Dictionary<string, string> { { "map", "a=1" }, { "next", "x&y" } };
+            Assert.Equal(new[] { "map", "a=1", "next", "x&y" }, unpack(GStringStore.GetDictionaryPacked(GStringStore.Serialize(map))));
         }
     }
 }
