@@ -392,7 +392,7 @@ namespace GServer
         public string BuildToString()
         {
             string json = "{";
-            // This throws on a null IP or HostName, as left by a default or short-filled command.
+            // A null IP or HostName, as left by a default or short-filled command, is written as "".
             json += "\"ip\":\"" + (this.IP ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             // The port is written quoted, for example "port":"80".
             json += ",\"port\":\"" + this.Port.ToString().Replace("\"", "\\\"") + "\"";

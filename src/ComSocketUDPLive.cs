@@ -400,8 +400,8 @@ namespace GServer
         public string BuildToString()
         {
             string json = "{";
-            // This throws when IP is null, which is the case for a default or short-filled
-            // command. The same applies to HostName below.
+            // A null IP, as left by a default or short-filled command, is written as "". The same
+            // applies to HostName below.
             json += "\"ip\":\"" + (this.IP ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             // Port is emitted as a quoted string, for example "port":"8080", and not as a JSON
             // number.
