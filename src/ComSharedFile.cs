@@ -2,6 +2,7 @@ namespace GServer
 {
     using System;
     using System.Collections.Generic;
+    using System.Text;
     
     /// <summary>
     /// A command that sets a shared file: its name, its content and the ClientID that goes with it.
@@ -684,32 +685,31 @@ namespace GServer
     }
 
     /// <summary>
-    /// A command carrying one integer Ping value.
+    /// A struct command. ComList keeps a boxed copy, so handlers added through the registered
+    /// instance stay on that box and not on local copies.
     /// </summary>
-    public struct ComSocketPing : IGCommand
+    public struct ComSharedGetFile : IGCommand
     {
-        
-        private IGConnection cl;
-
-        private _ComSocketPingEvent onCommand;
-
-        public int Ping;
-
         public static string Commandname
         {
             get
             {
-                return "ComSocketPing";
+                return "ComSharedGetFile";
             }
         }
-
         public static UIN Commandid
         {
             get
             {
-                return UIN.LoadFromString("48ADED9F5483E5A2");
+                return UIN.LoadFromString("150100EE553A1C05");
             }
         }
+        private IGConnection cl;
+
+        public string FileName;
+        public UIN ClientID;
+
+        private _ComSharedGetFileEvent onCommand;
 
         public UIN CommandID
         {
@@ -718,556 +718,273 @@ namespace GServer
                 return Commandid;
             }
         }
-
         public UIN CommandToID { get; set; }
-
-        public string CommandName
+        public String CommandName
         {
-            get
-            {
-                return Commandname;
-            }
+            get { return Commandname; }
         }
 
         public IGConnection Client
         {
-            get
-            {
-                return cl;
-            }
-            set
-            {
-                cl = value;
-            }
+            get { return cl; }
+            set { cl = value; }
         }
 
         public override string ToString()
         {
             return Commandname;
         }
-
-        public string[] GetFieldValueList(string trueValue, string falseValue)
+        public string[] GetFieldValueList(String trueValue, String falseValue)
         {
-            return new string[] {
-                GConvert.ObjectToString(Ping, trueValue, falseValue)};
+            string[] list = new string[2];
+            list[0] = GConvert.ObjectToString(FileName, trueValue, falseValue);
+            list[1] = GConvert.ObjectToString(ClientID, trueValue, falseValue);
+            return list;
         }
-
         public string[] GetFieldNameList()
         {
-            return new string[] {
-                "Ping"};
+            string[] list = new string[2];
+            list[0] = "FileName";
+            list[1] = "ClientID";
+            return list;
         }
-
         /// <summary>
-        /// A missing entry gives Ping 0, the same value an explicit zero gives, so the two cannot
-        /// be told apart.
+        /// At least two values are needed, in the order FileName, ClientID. Anything shorter yields
+        /// an empty command.
         /// </summary>
         public IGCommand FillCommand(string[] fieldList)
         {
-            if ((fieldList.Length >= 1))
+            if (fieldList.Length >= 2)
             {
-                ComSocketPing X = default(ComSocketPing);
-                X.Ping = GConvert.StringToObject<int>(fieldList[0]);
-                return X;
+                ComSharedGetFile com = new ComSharedGetFile();
+                com.FileName = GConvert.StringToObject<string>(fieldList[0]);
+                com.ClientID = GConvert.StringToObject<UIN>(fieldList[1]);
+                return com;
             }
-            else
-            {
-                return default(ComSocketPing);
-            }
+            return new ComSharedGetFile();
         }
-
         /// <summary>
-        /// Looks for the key "ping". Without it Ping stays 0.
+        /// Keys are expected in lower case. Missing keys leave the field at its default.
         /// </summary>
         public IGCommand FillCommand(Dictionary<string, string> dic)
         {
-            ComSocketPing X = default(ComSocketPing);
-            if (((dic.Count > 0) 
-                        && dic.ContainsKey("Ping".ToLower())))
+            ComSharedGetFile com = new ComSharedGetFile();
+            if (dic.Count > 0)
             {
-                X.Ping = GConvert.StringToObject<int>(dic["Ping".ToLower()]);
+                if (dic.ContainsKey("FileName".ToLower()))
+                {
+                    com.FileName = GConvert.StringToObject<string>(dic["FileName".ToLower()]);
+                }
+                if (dic.ContainsKey("ClientID".ToLower()))
+                {
+                    com.ClientID = GConvert.StringToObject<UIN>(dic["ClientID".ToLower()]);
+                }
             }
-
-            return X;
+            return com;
         }
-
+        /// <summary>
+        /// Decoding is skipped entirely when nobody is subscribed. The decoded copy carries the
+        /// connection it arrived on.
+        /// </summary>
         public void Execute(IGConnection client, byte[] data)
         {
             try
             {
-                if ((onCommand != null))
+                if (onCommand != null)
                 {
-                    ComSocketPing Commandsegs = Decode(data);
-                    Commandsegs.cl = client;
-                    onCommand(Commandsegs);
+                    ComSharedGetFile com = Decode(data);
+                    com.cl = client;
+                    onCommand(com);
                 }
             }
-
-            catch (Exception ex)
+            catch (Exception e)
             {
-                GError.AddError(("ComSocketPing.Execute " + ex.Message));
+                GError.AddError("ComSharedGetFile.Execute " + e.Message);
             }
         }
+
 
         public void Execute(IGCommand com)
         {
             try
             {
-                if (((onCommand != null)
-                            && (com is ComSocketPing)))
-                {
-                    onCommand(((ComSocketPing)(com)));
-                }
+                if (onCommand != null && com is ComSharedGetFile)
+                { onCommand((ComSharedGetFile)com); }
             }
-
-            catch (Exception ex)
+            catch (Exception e)
             {
-                GError.AddError(("ComSocketPing.Execute(IGCommand) " + ex.Message));
+                GError.AddError("ComSharedGetFile.Execute(IGCommand) " + e.Message);
             }
         }
-
         public void ClearEvents()
         {
             onCommand = null;
         }
 
+        /// <summary>
+        /// Registers the shared dispatch instance and its name once. Later calls find the id and
+        /// skip both steps.
+        /// </summary>
         private static void addCommand()
         {
-            if ((GCommands.ComList.ContainsKey(Commandid) == false))
+            if (!GCommands.ComList.ContainsKey(Commandid))
             {
-                GCommands.AddCommand(Commandid, default(ComSocketPing));
-                GCommands.AddCommandName(Commandid, "ComSocketPing");
+                GCommands.AddCommand(Commandid, new ComSharedGetFile());
+                GCommands.AddCommandName(Commandid, "ComSharedGetFile");
             }
         }
 
-        public static void AddEvent(_ComSocketPingEvent comEvent, UIN objID)
+        public static void AddEvent(_ComSharedGetFileEvent comEvent, UIN objID)
         {
             addCommand();
-            GCommands.Add<ComSocketPing, _ComSocketPingEvent>(Commandid, comEvent, objID);
+            GCommands.Add<ComSharedGetFile, _ComSharedGetFileEvent>(Commandid, comEvent, objID);
         }
 
-        public static void AddEvent(_ComSocketPingEvent comEvent)
+        public static void AddEvent(_ComSharedGetFileEvent comEvent)
         {
             addCommand();
-            GCommands.Add(Commandid, comEvent);
+            GCommands.Add<_ComSharedGetFileEvent>(Commandid, comEvent);
         }
 
-        public static void RemoveEvent(_ComSocketPingEvent comEvent, UIN objID)
+        public static void RemoveEvent(_ComSharedGetFileEvent comEvent, UIN objID)
         {
-            GCommands.Remove(Commandid, comEvent, objID);
+            GCommands.Remove<_ComSharedGetFileEvent>(Commandid, comEvent, objID);
         }
 
-        public static void RemoveEvent(_ComSocketPingEvent comEvent)
+        public static void RemoveEvent(_ComSharedGetFileEvent comEvent)
         {
-            GCommands.Remove(Commandid, comEvent);
+            GCommands.Remove<_ComSharedGetFileEvent>(Commandid, comEvent);
         }
 
         public void AddEvent<T>(T e)
         {
-            if ((e is _ComSocketPingEvent))
+            if (e is _ComSharedGetFileEvent)
             {
-                onCommand += ((_ComSocketPingEvent)((object)(e)));
+                onCommand += (_ComSharedGetFileEvent)(object)e;
             }
         }
 
         public void RemoveEvent<T>(T e)
         {
-            if ((e is _ComSocketPingEvent))
+            if (e is _ComSharedGetFileEvent)
             {
-                onCommand -= ((_ComSocketPingEvent)((object)(e)));
+                onCommand -= (_ComSharedGetFileEvent)(object)e;
             }
         }
-
         public void RemoveModuleEvents(UIN dmid)
         {
             GCommands.RemoveByModule(dmid);
         }
 
+        /// <summary>
+        /// Records the handler under the module id while holding ComLocker, so that RemoveByModule
+        /// can detach it later.
+        /// </summary>
         public void AddEvent<T>(UIN dmid, T e)
         {
-            if ((e is _ComSocketPingEvent))
+            if (e is _ComSharedGetFileEvent)
             {
                 lock (GCommands.ComLocker)
                 {
-                    if ((GCommands.OnCommandList.ContainsKey(dmid) == false))
+                    if (!GCommands.OnCommandList.ContainsKey(dmid))
                     {
-                        GCommands.OnCommandList[dmid] = new List<GModuleCommandItem> { };
+                        GCommands.OnCommandList[dmid] = new List<GModuleCommandItem>();
                     }
-
-                    GCommands.OnCommandList[dmid].Add(new GModuleCommandItem
-                    {
-                        CommandID = this.CommandID,
-                        CommandEvent = e           
-                    });
-
-                    onCommand += ((_ComSocketPingEvent)((object)(e)));
+                    GCommands.OnCommandList[dmid].Add(new GModuleCommandItem() { CommandID=this.CommandID, CommandEvent = (object)e});
+                    onCommand += (_ComSharedGetFileEvent)(object)e;
                 }
             }
         }
 
         public void RemoveEvent<T>(UIN dmid, T e)
         {
-        }
-
-        /// <summary>
-        /// The command id is followed by CommandToID and Ping.
-        /// </summary>
-        public byte[] Build()
-        {
-            using (GBufferWriter Data = new GBufferWriter())
+            if (e is _ComSharedGetFileEvent)
             {
-                Data.Write(CommandID);
-                Data.WriteOptimized(CommandToID);
-                Data.WriteOptimized(Ping);
-                return Data.ToArray();
             }
         }
-
-        public byte[] Build(GProtocolType pType)
-        {
-            if ((pType == GProtocolType.WebSocket))
-            {
-                return System.Text.Encoding.UTF8.GetBytes((GWebSocketProtocol.COM_CHAR_FIRST + CommandID) 
-                            + (GWebSocketProtocol.COM_CHAR_VALUE + CommandToID) 
-                            + (GWebSocketProtocol.COM_CHAR_VALUE + GWebSocketProtocol.BuildValue(Ping)) 
-                            + GWebSocketProtocol.COM_CHAR_VALUE);
-            }
-            else if ((pType == GProtocolType.Default))
-            {
-                return Build();
-            }
-
-            return null;
-        }
-
-        public string BuildToString()
-        {
-            string ret = "{";
-            ret = (ret + ("\"ping\":\"" + (Ping.ToString().Replace("\"", "\\\"") + "\"")));
-            ret += ("}");
-            return ret;
-        }
-
-        /// <summary>
-        /// The layout is the command id, then CommandToID and Ping. Both branches read in that
-        /// order.
-        /// </summary>
-        public static ComSocketPing Decode(byte[] data)
-        {
-            if (GWebSocketProtocol.IsWebSocketProtocolData(data))
-            {
-                string raw = System.Text.Encoding.UTF8.GetString(data);
-                ComSocketPing ret = default(ComSocketPing);
-                GWebSocketProtocol.GetNextValue(ref raw);
-                ret.CommandToID = GWebSocketProtocol.GetNextValue(ref raw);
-                // Convert.ToInt32 throws on text that is not a whole number or is out of the Int32
-                // range. When called from Execute, that ends up logged and the handler is not run.
-                ret.Ping = Convert.ToInt32(GWebSocketProtocol.GetNextValue(ref raw));
-                return ret;
-            }
-
-            using (GBufferReader Data = new GBufferReader(data))
-            {
-                Data.ReadUIN();
-				ComSocketPing Commandsegs = new ComSocketPing();
-				Commandsegs.cl = null;
-                Commandsegs.CommandToID = Data.ReadOptimizedUIN();
-                // Must match WriteOptimized(int) in Build. A plain Int32 read would misalign the
-                // buffer.
-                Commandsegs.Ping = Data.ReadOptimizedInt32();
-
-                return Commandsegs;
-            }
-        }
-    }
-
-    /// <summary>
-    /// A command carrying the ConnectionID of a connection.
-    /// </summary>
-    public struct ComSocketConnect : IGCommand
-    {
         
-        private IGConnection cl;
-
-        private _ComSocketConnectEvent onCommand;
-
-        public UIN ConnectionID;
-
-        public static string Commandname
-        {
-            get
-            {
-                return "ComSocketConnect";
-            }
-        }
-
-        public static UIN Commandid
-        {
-            get
-            {
-                return UIN.LoadFromString("4B6859A56228BBE2");
-            }
-        }
-
-        public UIN CommandID
-        {
-            get
-            {
-                return Commandid;
-            }
-        }
-
-        public UIN CommandToID { get; set; }
-
-        public string CommandName
-        {
-            get
-            {
-                return Commandname;
-            }
-        }
-
-        public IGConnection Client
-        {
-            get
-            {
-                return cl;
-            }
-            set
-            {
-                cl = value;
-            }
-        }
-
-        public override string ToString()
-        {
-            return Commandname;
-        }
-
-        public string[] GetFieldValueList(string trueValue, string falseValue)
-        {
-            return new string[] {
-                GConvert.ObjectToString(ConnectionID, trueValue, falseValue)};
-        }
-
-        public string[] GetFieldNameList()
-        {
-            return new string[] {
-                "ConnectionID"};
-        }
-
-        public IGCommand FillCommand(string[] fieldList)
-        {
-            if ((fieldList.Length >= 1))
-            {
-                ComSocketConnect X = default(ComSocketConnect);
-                X.ConnectionID = GConvert.StringToObject<UIN>(fieldList[0]);
-                return X;
-            }
-            else
-            {
-                return default(ComSocketConnect);
-            }
-        }
-
+        
         /// <summary>
-        /// Looks for the lower-case key "connectionid".
+        /// Field order here must match Decode: the full command id, then the optimized CommandToID,
+        /// FileName and ClientID.
         /// </summary>
-        public IGCommand FillCommand(Dictionary<string, string> dic)
+        public Byte[] Build()
         {
-            ComSocketConnect X = default(ComSocketConnect);
-            if (((dic.Count > 0) 
-                        && dic.ContainsKey("ConnectionID".ToLower())))
+            using (GBufferWriter buf = new GBufferWriter())
             {
-                X.ConnectionID = GConvert.StringToObject<UIN>(dic["ConnectionID".ToLower()]);
+                buf.Write(this.CommandID);
+
+                buf.WriteOptimized(CommandToID);
+                buf.WriteOptimized(FileName);
+                buf.WriteOptimized(ClientID);
+
+                return buf.ToArray();
             }
-
-            return X;
         }
-
-        public void Execute(IGConnection client, byte[] data)
+        public Byte[] Build(GProtocolType pType)
         {
-            try
+            switch(pType)
             {
-                if ((onCommand != null))
+                case GProtocolType.Default:
                 {
-                    ComSocketConnect Commandsegs = Decode(data);
-                    Commandsegs.cl = client;
-                    onCommand(Commandsegs);
+                    return this.Build();
+                }
+
+                case GProtocolType.WebSocket:
+                {
+                    // Values are in the same order as the binary form, separated by COM_CHAR_VALUE
+                    // and wrapped in COM_CHAR_FIRST and COM_CHAR_END. Any other protocol type
+                    // gives null.
+                    return Encoding.UTF8.GetBytes(GWebSocketProtocol.COM_CHAR_FIRST + CommandID + GWebSocketProtocol.COM_CHAR_VALUE + CommandToID + GWebSocketProtocol.COM_CHAR_VALUE + GWebSocketProtocol.BuildValue(FileName) + GWebSocketProtocol.COM_CHAR_VALUE + GWebSocketProtocol.BuildValue(ClientID) + GWebSocketProtocol.COM_CHAR_END);
                 }
             }
-
-            catch (Exception ex)
-            {
-                GError.AddError(("ComSocketConnect.Execute " + ex.Message));
-            }
-        }
-
-        public void Execute(IGCommand com)
-        {
-            try
-            {
-                if (((onCommand != null)
-                            && (com is ComSocketConnect)))
-                {
-                    onCommand(((ComSocketConnect)(com)));
-                }
-            }
-
-            catch (Exception ex)
-            {
-                GError.AddError(("ComSocketConnect.Execute(IGCommand) " + ex.Message));
-            }
-        }
-
-        public void ClearEvents()
-        {
-            onCommand = null;
-        }
-
-        private static void addCommand()
-        {
-            if ((GCommands.ComList.ContainsKey(Commandid) == false))
-            {
-                GCommands.AddCommand(Commandid, default(ComSocketConnect));
-                GCommands.AddCommandName(Commandid, "ComSocketConnect");
-            }
-        }
-
-        public static void AddEvent(_ComSocketConnectEvent comEvent, UIN objID)
-        {
-            addCommand();
-            GCommands.Add<ComSocketConnect, _ComSocketConnectEvent>(Commandid, comEvent, objID);
-        }
-
-        public static void AddEvent(_ComSocketConnectEvent comEvent)
-        {
-            addCommand();
-            GCommands.Add(Commandid, comEvent);
-        }
-
-        public static void RemoveEvent(_ComSocketConnectEvent comEvent, UIN objID)
-        {
-            GCommands.Remove(Commandid, comEvent, objID);
-        }
-
-        public static void RemoveEvent(_ComSocketConnectEvent comEvent)
-        {
-            GCommands.Remove(Commandid, comEvent);
-        }
-
-        public void AddEvent<T>(T e)
-        {
-            if ((e is _ComSocketConnectEvent))
-            {
-                onCommand += ((_ComSocketConnectEvent)((object)(e)));
-            }
-        }
-
-        public void RemoveEvent<T>(T e)
-        {
-            if ((e is _ComSocketConnectEvent))
-            {
-                onCommand -= ((_ComSocketConnectEvent)((object)(e)));
-            }
-        }
-
-        public void RemoveModuleEvents(UIN dmid)
-        {
-            GCommands.RemoveByModule(dmid);
-        }
-
-        public void AddEvent<T>(UIN dmid, T e)
-        {
-            if ((e is _ComSocketConnectEvent))
-            {
-                lock (GCommands.ComLocker)
-                {
-                    if ((GCommands.OnCommandList.ContainsKey(dmid) == false))
-                    {
-                        GCommands.OnCommandList[dmid] = new List<GModuleCommandItem> { };
-                    }
-
-                    GCommands.OnCommandList[dmid].Add(new GModuleCommandItem
-                    {
-                        CommandID = this.CommandID,
-                        CommandEvent = e           
-                    });
-
-                    onCommand += ((_ComSocketConnectEvent)((object)(e)));
-                }
-            }
-        }
-
-        public void RemoveEvent<T>(UIN dmid, T e)
-        {
-        }
-
-        /// <summary>
-        /// The command id is followed by the two optimized UIN fields.
-        /// </summary>
-        public byte[] Build()
-        {
-            using (GBufferWriter Data = new GBufferWriter())
-            {
-                Data.Write(CommandID);
-                Data.WriteOptimized(CommandToID);
-                Data.WriteOptimized(ConnectionID);
-                return Data.ToArray();
-            }
-        }
-
-        public byte[] Build(GProtocolType pType)
-        {
-            if ((pType == GProtocolType.WebSocket))
-            {
-                return System.Text.Encoding.UTF8.GetBytes((GWebSocketProtocol.COM_CHAR_FIRST + CommandID) 
-                            + (GWebSocketProtocol.COM_CHAR_VALUE + CommandToID) 
-                            + (GWebSocketProtocol.COM_CHAR_VALUE + GWebSocketProtocol.BuildValue(ConnectionID)) 
-                            + GWebSocketProtocol.COM_CHAR_VALUE);
-            }
-            else if ((pType == GProtocolType.Default))
-            {
-                return Build();
-            }
-
             return null;
         }
 
+        /// <summary>
+        /// Backslashes and double quotes are escaped. The keys are the lower-case field names that
+        /// the dictionary form of FillCommand reads.
+        /// </summary>
         public string BuildToString()
         {
-            string ret = "{";
-            ret = (ret + ("\"connectionid\":\"" + (ConnectionID.ToString().Replace("\"", "\\\"") + "\"")));
-            ret += ("}");
-            return ret;
+            string com = "";
+            com = com + "{";
+            com = com + "\"filename\":\"" + (FileName ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            com = com + ",\"clientid\":\"" + ClientID.ToString().Replace("\"", "\\\"") + "\"";
+            com = com + "}";
+            return com;
         }
-
-        /// <summary>
-        /// The layout is the command id, then CommandToID and ConnectionID, in the same order Build
-        /// writes them.
-        /// </summary>
-        public static ComSocketConnect Decode(byte[] data)
+        public static ComSharedGetFile Decode(byte[] data)
         {
             if (GWebSocketProtocol.IsWebSocketProtocolData(data))
             {
-                string raw = System.Text.Encoding.UTF8.GetString(data);
-                ComSocketConnect ret = default(ComSocketConnect);
-                GWebSocketProtocol.GetNextValue(ref raw);
-                ret.CommandToID = GWebSocketProtocol.GetNextValue(ref raw);
-                // The text value is assigned straight to a UIN, as in the other commands.
-                ret.ConnectionID = GWebSocketProtocol.GetNextValue(ref raw);
-                return ret;
+                string data_string = Encoding.UTF8.GetString(data);
+                ComSharedGetFile com = new ComSharedGetFile();
+
+                // The first value is the command id, which is already known, so it is read only to
+                // advance the string.
+                GWebSocketProtocol.GetNextValue(ref data_string);
+                com.CommandToID = (UIN)GWebSocketProtocol.GetNextValue(ref data_string);
+                com.FileName = GWebSocketProtocol.GetNextValue(ref data_string);
+                com.ClientID = (UIN)GWebSocketProtocol.GetNextValue(ref data_string);
+                return com;
             }
-
-            using (GBufferReader Data = new GBufferReader(data))
+            else
             {
-                Data.ReadUIN();
-				ComSocketConnect Commandsegs = new ComSocketConnect();
-				Commandsegs.cl = null;
-                Commandsegs.CommandToID = Data.ReadOptimizedUIN();
-                Commandsegs.ConnectionID = Data.ReadOptimizedUIN();
+                using (GBufferReader br = new GBufferReader(data))
+                {
+                    // Skips the leading command id written by Build.
+                    br.ReadUIN();
+                    ComSharedGetFile com = new ComSharedGetFile();
+                    // A decoded binary command has no connection. Execute sets it after decoding.
+                    com.cl = null;
 
-                return Commandsegs;
+                    com.CommandToID = br.ReadOptimizedUIN();
+                    com.FileName = br.ReadOptimizedString();
+                    com.ClientID = br.ReadOptimizedUIN();
+
+                    return com;
+                }
             }
         }
     }
