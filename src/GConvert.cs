@@ -37,11 +37,11 @@ namespace GServer
         /// </summary>
         public static Dictionary<string, string> HttpPostToDictionary(string ss)
         {
-            bool task = false;
-            bool zadacha = false;
+            bool inKey = false;
+            bool inValue = false;
 
-            string s = "";
-            string ss2 = "";
+            string key = "";
+            string value = "";
 
             Dictionary<string, string> dd = new Dictionary<string, string>();
 
@@ -50,173 +50,173 @@ namespace GServer
                 // The first character always goes into the key, even if it is '=' or '&'.
                 if (i == 0)
                 {
-                    task = true;
-                    zadacha = false;
-                    s += ss[i];
+                    inKey = true;
+                    inValue = false;
+                    key += ss[i];
                 }
-                else if (task && ss[i] == '=')
+                else if (inKey && ss[i] == '=')
                 {
-                    task = false;
-                    zadacha = true;
+                    inKey = false;
+                    inValue = true;
                     if (i == ss.Length - 1)
-                        dd[s] = "";
+                        dd[key] = "";
                 }
-                else if (task)
+                else if (inKey)
                 {
-                    s += ss[i];
+                    key += ss[i];
                 }
-                else if (zadacha && i == ss.Length - 1)
+                else if (inValue && i == ss.Length - 1)
                 {
                     // A trailing '&' is not part of the value, so "a=1&" gives {a:"1"}.
                     if (ss[i] != '&')
                     {
-                        ss2 += ss[i];
+                        value += ss[i];
                     }
-                    dd[s] = ss2;
-                    s = "";
-                    ss2 = "";
-                    task = false;
-                    zadacha = false;
+                    dd[key] = value;
+                    key = "";
+                    value = "";
+                    inKey = false;
+                    inValue = false;
                 }
-                else if (zadacha && ss[i] == '&')
+                else if (inValue && ss[i] == '&')
                 {
-                    dd[s] = ss2;
-                    s = "";
-                    ss2 = "";
-                    task = true;
-                    zadacha = false;
+                    dd[key] = value;
+                    key = "";
+                    value = "";
+                    inKey = true;
+                    inValue = false;
                 }
-                else if (zadacha)
+                else if (inValue)
                 {
-                    ss2 += ss[i];
+                    value += ss[i];
                 }
             }
             return dd;
         }
 
         /// <summary>
-        /// A small state machine for flat JSON with string keys and string values. task/zadacha
-        /// mean a key or value is expected next; t/z mean reading inside a quoted key or value.
-        /// Characters outside quotes other than { , : } are skipped. So an unquoted value such as 5
+        /// A small state machine for flat JSON with string keys and string values. expectKey and
+        /// expectValue mean a key or value is expected next; inKey and inValue mean reading inside a
+        /// quoted key or value. Characters outside quotes other than { , : } are skipped. So an unquoted value such as 5
         /// or true is stored as "", and a nested object's keys merge into the same map.
         /// </summary>
         public static Dictionary<string, string> JsonToDictionary(string ss)
         {
-            bool task = false;
-            bool zadacha = false;
+            bool expectKey = false;
+            bool expectValue = false;
 
-            bool t = false;
-            bool z = false;
+            bool inKey = false;
+            bool inValue = false;
 
-            bool ktvsi = false;
+            bool escaped = false;
 
-            string str = "";
-            string str2 = "";
+            string key = "";
+            string value = "";
 
             Dictionary<string, string> dd = new Dictionary<string, string>();
 
             for (int i = 0; i < ss.Length; i++)
             {
-                // Structural characters count only outside quotes (t and z false), so a ',' or '}'
-                // inside a string stays part of the text.
-                if ((!t) && (!z) && (ss[i] == '{' || ss[i] == ','))
+                // Structural characters count only outside quotes (inKey and inValue false), so a
+                // ',' or '}' inside a string stays part of the text.
+                if ((!inKey) && (!inValue) && (ss[i] == '{' || ss[i] == ','))
                 {
                     // A ',' closes the pair read so far. '{' only starts the first key and stores
                     // nothing.
                     if (ss[i] == ',')
                     {
-                        dd[str] = str2;
-                        str = "";
-                        str2 = "";
+                        dd[key] = value;
+                        key = "";
+                        value = "";
                     }
 
-                    task = true;
-                    zadacha = false;
-                    t = false;
-                    z = false;
+                    expectKey = true;
+                    expectValue = false;
+                    inKey = false;
+                    inValue = false;
                 }
-                else if ((!t) && (!z) && ss[i] == '}')
+                else if ((!inKey) && (!inValue) && ss[i] == '}')
                 {
                     // Nothing was read since '{' or ',' when a key is still expected, as in "{}".
-                    if (!task)
-                        dd[str] = str2;
-                    str = "";
-                    str2 = "";
-                    task = false;
-                    zadacha = false;
-                    t = false;
-                    z = false;
+                    if (!expectKey)
+                        dd[key] = value;
+                    key = "";
+                    value = "";
+                    expectKey = false;
+                    expectValue = false;
+                    inKey = false;
+                    inValue = false;
                 }
-                else if ((!t) && (!z) && (ss[i] == ':'))
+                else if ((!inKey) && (!inValue) && (ss[i] == ':'))
                 {
-                    task = false;
-                    zadacha = true;
-                    t = false;
-                    z = false;
+                    expectKey = false;
+                    expectValue = true;
+                    inKey = false;
+                    inValue = false;
                 }
-                else if (task && ss[i] == '\"')
+                else if (expectKey && ss[i] == '\"')
                 {
-                    t = true;
-                    str = "";
-                    task = false;
-                    zadacha = false;
-                    z = false;
+                    inKey = true;
+                    key = "";
+                    expectKey = false;
+                    expectValue = false;
+                    inValue = false;
                 }
-                else if (zadacha && ss[i] == '\"')
+                else if (expectValue && ss[i] == '\"')
                 {
-                    z = true;
-                    str2 = "";
-                    t = false;
-                    task = false;
-                    zadacha = false;
+                    inValue = true;
+                    value = "";
+                    inKey = false;
+                    expectKey = false;
+                    expectValue = false;
                 }
-                else if (t)
+                else if (inKey)
                 {
                     // A backslash makes the next character literal with no escape decoding. "\""
-                    // gives a quote, but "\n" gives the letter n. ktvsi is shared by keys and
+                    // gives a quote, but "\n" gives the letter n. escaped is shared by keys and
                     // values and is cleared after one character.
-                    if (ktvsi)
+                    if (escaped)
                     {
-                        str += ss[i];
-                        ktvsi = false;
+                        key += ss[i];
+                        escaped = false;
                     }
                     else if (ss[i] == '\\')
                     {
-                        ktvsi = true;
+                        escaped = true;
                     }
                     else if (ss[i] == '\"')
                     {
-                        z = false;
-                        t = false;
-                        task = false;
-                        zadacha = false;
+                        inValue = false;
+                        inKey = false;
+                        expectKey = false;
+                        expectValue = false;
                     }
                     else
                     {
-                        str += ss[i];
+                        key += ss[i];
                     }
                 }
-                else if (z)
+                else if (inValue)
                 {
-                    if (ktvsi)
+                    if (escaped)
                     {
-                        str2 += ss[i];
-                        ktvsi = false;
+                        value += ss[i];
+                        escaped = false;
                     }
                     else if (ss[i] == '\\')
                     {
-                        ktvsi = true;
+                        escaped = true;
                     }
                     else if (ss[i] == '\"')
                     {
-                        z = false;
-                        t = false;
-                        task = false;
-                        zadacha = false;
+                        inValue = false;
+                        inKey = false;
+                        expectKey = false;
+                        expectValue = false;
                     }
                     else
                     {
-                        str2 += ss[i];
+                        value += ss[i];
                     }
                 }
             }
