@@ -184,7 +184,7 @@ namespace GServer
 		}
 		#endregion
 
-		#region 不明
+		#region インスタンスイベント
 		/// <summary>
 		/// コマンドからイベントを追加
 		/// </summary>

@@ -5,7 +5,7 @@ using System.Threading;
 
 namespace GServer {
     public class GUDPClientUnity : IGConnection {
-        #region ��������
+        #region Fields
         private int delay;
         private long deltaTick;
         private int lastSendTick;
@@ -29,7 +29,7 @@ namespace GServer {
         private UIN id = UIN.EmptyUin;
         public string Version = "1.0.0.13";
         #endregion
-        #region ���������
+        #region Properties
         public string PeerIP {
             get {
                 return peerIP;
@@ -116,7 +116,7 @@ namespace GServer {
             init();
         }
         #endregion
-        #region ����������
+        #region Methods
         public int GetServerTickCount() {
             if (deltaTick + GUtils.TickCount + delay > 2147483647) {
                 return 0;

@@ -32,7 +32,7 @@ namespace GServer {
 
         public static byte[] SecWebSocketKey1 = Encoding.ASCII.GetBytes("Sec-WebSocket-Key1");
         public static byte[] SecWebSocketKey2 = Encoding.ASCII.GetBytes("Sec-WebSocket-Key2");
-        #region ����������� �������
+        #region Handshake helpers
         private static void getHeaders(string data, ref GTDictionary<string, string> hd) {
             string txt = data;
             if (txt.IndexOf("\r\n\r\n") > -1) {
@@ -80,7 +80,7 @@ namespace GServer {
         }
         #endregion
 
-        #region ����������
+        #region Methods
         public static byte[] BuildCommand(IGCommand com) {
             try {
                 byte[] b = com.Build(GProtocolType.WebSocket);
