@@ -53,9 +53,9 @@ namespace GServer
 		public string Add(string line)
 		{
 			if (line.StartsWith("["))
-				line = line.TrimStart("["[0]);
+				line = line.TrimStart('[');
 			if (line.EndsWith("]"))
-				line = line.TrimEnd("]"[0]);
+				line = line.TrimEnd(']');
 			// A repeated section name throws, which Load turns into a false return.
 			base.Add(line, new GIniSection());
 			return line;

@@ -100,16 +100,16 @@ namespace GServer
 				return;
 			Type objType = obj.GetType();
 			// Nested objects still break into wrong fields.
-			string data2 = data.TrimStart("{"[0]);
-			data2 = data2.TrimEnd("}"[0]);
+			string data2 = data.TrimStart('{');
+			data2 = data2.TrimEnd('}');
 			string[] fields = split(data2);
 			foreach (string field in fields)
 			{
 				string key = field.Substring(0, field.IndexOf(":"));
 				string value = field.Substring(field.IndexOf(":") + 1);
-				key = key.Trim(" "[0]);
-				key = key.Trim("\""[0]);
-				value = value.Trim(" "[0]);
+				key = key.Trim(' ');
+				key = key.Trim('\"');
+				value = value.Trim(' ');
 				value = unquote(value);
 				value = value.Replace("\\\"", "\"");
 				FieldInfo info = objType.GetField(key);
@@ -124,8 +124,8 @@ namespace GServer
 		{
 			if (string.IsNullOrEmpty(data))
 				return null;
-			string data2 = data.TrimStart("{"[0]);
-			data2 = data2.TrimEnd("}"[0]);
+			string data2 = data.TrimStart('{');
+			data2 = data2.TrimEnd('}');
 			string[] keys = split(data2);
 			using (GBufferWriter bw = new GBufferWriter())
 			{
@@ -134,9 +134,9 @@ namespace GServer
 				{
 					string dicKey = key.Substring(0, key.IndexOf(":"));
 					string dicValue = key.Substring(key.IndexOf(":") + 1);
-					dicKey = dicKey.Trim(" "[0]);
-					dicKey = dicKey.Trim("\""[0]);
-					dicValue = dicValue.Trim(" "[0]);
+					dicKey = dicKey.Trim(' ');
+					dicKey = dicKey.Trim('\"');
+					dicValue = dicValue.Trim(' ');
 					dicValue = unquote(dicValue);
 					dicValue = dicValue.Replace("\\\"", "\"");
 
@@ -152,28 +152,24 @@ namespace GServer
 		{
 			if (string.IsNullOrEmpty(data))
 				return null;
-			string data2 = data.TrimStart("{"[0]);
-			data2 = data2.TrimEnd("}"[0]);
+			string data2 = data.TrimStart('{');
+			data2 = data2.TrimEnd('}');
 			string[] keys = split(data2);
 			Dictionary<string, string> dictionary = new Dictionary<string, string>();
-			using (GBufferWriter bw = new GBufferWriter())
+			foreach (string key in keys)
 			{
-				bw.Write(keys.Length);
-				foreach (string key in keys)
-				{
-					string dicKey = key.Substring(0, key.IndexOf(":"));
-					string dicValue = key.Substring(key.IndexOf(":") + 1);
-					dicKey = dicKey.Trim(" "[0]);
-					dicKey = dicKey.Trim("\""[0]);
-					dicValue = dicValue.Trim(" "[0]);
-					dicValue = unquote(dicValue);
-					dicValue = dicValue.Replace("\\\"", "\"");
+				string dicKey = key.Substring(0, key.IndexOf(":"));
+				string dicValue = key.Substring(key.IndexOf(":") + 1);
+				dicKey = dicKey.Trim(' ');
+				dicKey = dicKey.Trim('\"');
+				dicValue = dicValue.Trim(' ');
+				dicValue = unquote(dicValue);
+				dicValue = dicValue.Replace("\\\"", "\"");
 
-					dictionary[dicKey] = dicValue;
-				}
-
-				return dictionary;
+				dictionary[dicKey] = dicValue;
 			}
+
+			return dictionary;
 		}
 	}
 
@@ -246,7 +242,7 @@ namespace GServer
 						continue;
 					// The last character tells whether anything was written yet, so the first
 					// entry gets " " instead of ", ".
-					if (json[json.Length - 1] != "{"[0])
+					if (json[json.Length - 1] != '{')
 					{
 						json += ", ";
 					}
@@ -261,7 +257,7 @@ namespace GServer
 			{
 				foreach (KeyValuePair<string, string> pair in FieldList)
 				{
-					if (json[json.Length - 1] != "{"[0])
+					if (json[json.Length - 1] != '{')
 					{
 						json += ", ";
 					}
@@ -273,7 +269,7 @@ namespace GServer
 					{
 						// Values starting with '[' or '{' are inserted raw as nested JSON; other
 						// values are quoted, with backslashes and quotes escaped.
-						if (pair.Value[0] == "["[0] || pair.Value[0] == "{"[0])
+						if (pair.Value[0] == '[' || pair.Value[0] == '{')
 						{
 							json += "\"" + pair.Key + "\": " + pair.Value;
 						}
@@ -290,7 +286,7 @@ namespace GServer
 			}
 
 			// An object with no entries yields "" rather than "{}"; its parent leaves it out.
-			if (json[json.Length - 1] == "{"[0])
+			if (json[json.Length - 1] == '{')
 			{
 				return "";
 			}
@@ -392,7 +388,7 @@ namespace GServer
 					string child = ObjectList[i].GetString();
 					if (child == "")
 						continue;
-					if (json[json.Length - 1] != "["[0])
+					if (json[json.Length - 1] != '[')
 					{
 						json += ", ";
 					}
@@ -404,7 +400,7 @@ namespace GServer
 				}
 			}
 
-			if (json[json.Length - 1] == "["[0])
+			if (json[json.Length - 1] == '[')
 			{
 				return "";
 			}

@@ -84,7 +84,7 @@ namespace GServer
 			Type objType = obj.GetType();
 			// Splits on '&' only, once the leading "{" from Serialize is taken off; "{" alone, from an
 			// object with no fields, gives no field.
-			string[] fields = data.TrimStart("{"[0]).Split(new char[] { "&"[0] }, StringSplitOptions.RemoveEmptyEntries);
+			string[] fields = data.TrimStart('{').Split(new char[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
 			foreach (string field in fields)
 			{
 				// A field with no '=' makes IndexOf return -1 and Substring throw.
@@ -107,7 +107,7 @@ namespace GServer
 		{
 			if (string.IsNullOrEmpty(data))
 				return null;
-			string[] keys = data.TrimStart("{"[0]).Split(new char[] { "&"[0] }, StringSplitOptions.RemoveEmptyEntries);
+			string[] keys = data.TrimStart('{').Split(new char[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
 			using (GBufferWriter bw = new GBufferWriter())
 			{
 				bw.Write(keys.Length);
@@ -129,22 +129,18 @@ namespace GServer
 			if (string.IsNullOrEmpty(data))
 				return null;
 			// This variant expects "key:value" pairs separated by commas, unlike the '&'/'=' form
-			// above; the writer output is unused.
-			string[] keys = data.Split(","[0]);
+			// above.
+			string[] keys = data.Split(',');
 			Dictionary<string, string> dictionary = new Dictionary<string, string>();
-			using (GBufferWriter bw = new GBufferWriter())
+			foreach (string key in keys)
 			{
-				bw.Write(keys.Length);
-				foreach (string key in keys)
-				{
-					string dicKey = key.Substring(0, key.IndexOf(":"));
-					string value = key.Substring(key.IndexOf(":") + 1);
-					value = value.Replace("\\61", "=");
-					value = value.Replace("\\26", "&");
-					dictionary[dicKey] = value;
-				}
-				return dictionary;
+				string dicKey = key.Substring(0, key.IndexOf(":"));
+				string value = key.Substring(key.IndexOf(":") + 1);
+				value = value.Replace("\\61", "=");
+				value = value.Replace("\\26", "&");
+				dictionary[dicKey] = value;
 			}
+			return dictionary;
 		}
 	}
 }
