@@ -285,7 +285,7 @@ namespace GServer
 		    {
 			// Pings go out only after 10 s without any send. Ordinary traffic therefore acts as
 			// keep-alive.
-			if (Environment.TickCount - lastSendTick >= 10000)
+			if (Environment.TickCount - lastSendTick >= GConstSocket.TCP_PING_INTERVAL)
 			{
 
 			    //пошлем пинг
@@ -299,7 +299,7 @@ namespace GServer
 			    if (Environment.TickCount - lastReadTick >= 20000)
 			    {
 				//если пингов без ответа слишком много, то отключаемся и попробуем переподключиться
-				if (readPingCount >= 4)
+				if (readPingCount >= GConstSocket.TCP_PING_DISCONNECT_COUNT)
 				{
 				    disconnect();
 				}
@@ -449,7 +449,7 @@ namespace GServer
 		    // s period, each ping tick is at most about 1 s late.
 		    if ((UsePing) && (pingTimer == null))
 		    {
-			pingTimer = new System.Threading.Timer(OnPingTimer, null, 1000, 1000);
+			pingTimer = new System.Threading.Timer(OnPingTimer, null, GConstSocket.TCP_TIMER_INTERVAL, GConstSocket.TCP_TIMER_INTERVAL);
 		    }
 		}
 	    }
@@ -521,7 +521,7 @@ namespace GServer
 		{
 		    // Each receive uses a pooled 8192-byte buffer, which readEventArgCompleted returns to
 		    // the pool.
-		    GEventArg e = GEventArgList.GetEventArg(8192, readEventArgCompleted);
+		    GEventArg e = GEventArgList.GetEventArg(GConstSocket.TCP_READ_BUFFER_SIZE, readEventArgCompleted);
 		    //попробуем начать прием
 		    if (!clientSocket.ReceiveAsync(e))
 			readEventArgCompleted(null, e);

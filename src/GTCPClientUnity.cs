@@ -47,7 +47,7 @@ namespace GServer
 	public UIN ID { get { if (id != UIN.EmptyUin) return id; else return clientComID; } set { id = value; } }
 
 	GCommandPacket packet = new GCommandPacket();
-	byte[] readEventArgBuffer = new byte[8192];
+	byte[] readEventArgBuffer = new byte[GConstSocket.TCP_READ_BUFFER_SIZE];
 
 	public bool Connected { get { return client.Client != null && client.Connected; } }
 
@@ -113,7 +113,7 @@ namespace GServer
 	}
 	private void onSocketPing(ComSocketPing com)
 	{
-	    PingTime = (int)(GUtils.TickCount - sendPingTick);
+	    PingTime = GUtils.TickCount - sendPingTick;
 	}
 	public int PingTime = 0;
 	int sendPingTick = 0;
@@ -188,7 +188,7 @@ namespace GServer
 			    }
 			}
 		    }
-		    else if ((GUtils.TickCount - lastSendTick) > 10000)
+		    else if ((GUtils.TickCount - lastSendTick) > GConstSocket.TCP_PING_INTERVAL)
 		    {
 			Interlocked.Exchange(ref this.sendPingTick, GUtils.TickCount);
 			ComSocketPing com = new ComSocketPing();
@@ -201,7 +201,7 @@ namespace GServer
 			    // Disconnects when the count passes 4, which is one more silent window than in
 			    // GTCPClient. A disconnect notice goes out first, and the short sleep gives the
 			    // asynchronous write time to leave before the socket is closed.
-			    if (readPingCount > 4)
+			    if (readPingCount > GConstSocket.TCP_PING_DISCONNECT_COUNT)
 			    {
 				SendCommand(new ComSocketUdpDisconnect());
 				GError.AddError("PingDisconnect");

@@ -118,7 +118,7 @@ namespace GServer {
         #endregion
         #region Methods
         public int GetServerTickCount() {
-            if (deltaTick + GUtils.TickCount + delay > 2147483647) {
+            if (deltaTick + GUtils.TickCount + delay > Int32.MaxValue) {
                 return 0;
             }
             else {
