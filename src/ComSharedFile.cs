@@ -106,11 +106,11 @@ namespace GServer
         {
             if ((fieldList.Length >= 3))
             {
-                ComSharedSetFile X = default(ComSharedSetFile);
-                X.FileName = GConvert.StringToObject<string>(fieldList[0]);
-                X.FileData = GConvert.StringToObject<byte[]>(fieldList[1]);
-                X.ClientID = GConvert.StringToObject<UIN>(fieldList[2]);
-                return X;
+                ComSharedSetFile com = default(ComSharedSetFile);
+                com.FileName = GConvert.StringToObject<string>(fieldList[0]);
+                com.FileData = GConvert.StringToObject<byte[]>(fieldList[1]);
+                com.ClientID = GConvert.StringToObject<UIN>(fieldList[2]);
+                return com;
             }
             else
             {
@@ -125,27 +125,27 @@ namespace GServer
         /// </summary>
         public IGCommand FillCommand(Dictionary<string, string> dic)
         {
-            ComSharedSetFile X = default(ComSharedSetFile);
+            ComSharedSetFile com = default(ComSharedSetFile);
             if ((dic.Count > 0))
             {
                 if (dic.ContainsKey("FileName".ToLower()))
                 {
-                    X.FileName = GConvert.StringToObject<string>(dic["FileName".ToLower()]);
+                    com.FileName = GConvert.StringToObject<string>(dic["FileName".ToLower()]);
                 }
 
                 if (dic.ContainsKey("FileData".ToLower()))
                 {
-                    X.FileData = GConvert.StringToObject<byte[]>(dic["FileData".ToLower()]);
+                    com.FileData = GConvert.StringToObject<byte[]>(dic["FileData".ToLower()]);
                 }
 
                 if (dic.ContainsKey("ClientID".ToLower()))
                 {
-                    X.ClientID = GConvert.StringToObject<UIN>(dic["ClientID".ToLower()]);
+                    com.ClientID = GConvert.StringToObject<UIN>(dic["ClientID".ToLower()]);
                 }
 
             }
 
-            return X;
+            return com;
         }
 
         /// <summary>
@@ -160,9 +160,9 @@ namespace GServer
             {
                 if ((onCommand != null))
                 {
-                    ComSharedSetFile Commandsegs = Decode(data);
-                    Commandsegs.cl = client;
-                    onCommand(Commandsegs);
+                    ComSharedSetFile com = Decode(data);
+                    com.cl = client;
+                    onCommand(com);
                 }
             }
 
@@ -296,14 +296,14 @@ namespace GServer
         /// </summary>
         public byte[] Build()
         {
-            using (GBufferWriter Data = new GBufferWriter())
+            using (GBufferWriter writer = new GBufferWriter())
             {
-                Data.Write(CommandID);
-                Data.WriteOptimized(CommandToID);
-                Data.WriteOptimized(FileName);
-                Data.WriteOptimized(FileData);
-                Data.WriteOptimized(ClientID);
-                return Data.ToArray();
+                writer.Write(CommandID);
+                writer.WriteOptimized(CommandToID);
+                writer.WriteOptimized(FileName);
+                writer.WriteOptimized(FileData);
+                writer.WriteOptimized(ClientID);
+                return writer.ToArray();
             }
         }
 
@@ -370,20 +370,20 @@ namespace GServer
                 return ret;
             }
 
-            using (GBufferReader Data = new GBufferReader(data))
+            using (GBufferReader reader = new GBufferReader(data))
             {
                 // This skips the leading command id, which Build writes with plain Write and not
                 // WriteOptimized, so it is read with ReadUIN and not ReadOptimizedUIN.
-                Data.ReadUIN();
-				ComSharedSetFile Commandsegs = new ComSharedSetFile();
+                reader.ReadUIN();
+				ComSharedSetFile ret = new ComSharedSetFile();
 				// A decoded command has no connection yet; Execute sets it afterwards.
-				Commandsegs.cl = null;
-                Commandsegs.CommandToID = Data.ReadOptimizedUIN();
-                Commandsegs.FileName = Data.ReadOptimizedString();
-                Commandsegs.FileData = Data.ReadOptimizedBytes();
-                Commandsegs.ClientID = Data.ReadOptimizedUIN();
+				ret.cl = null;
+                ret.CommandToID = reader.ReadOptimizedUIN();
+                ret.FileName = reader.ReadOptimizedString();
+                ret.FileData = reader.ReadOptimizedBytes();
+                ret.ClientID = reader.ReadOptimizedUIN();
 
-                return Commandsegs;
+                return ret;
             }
         }
     }
@@ -467,9 +467,9 @@ namespace GServer
         {
             if ((fieldList.Length >= 1))
             {
-                ComSharedUpdateFile X = default(ComSharedUpdateFile);
-                X.FileName = GConvert.StringToObject<string>(fieldList[0]);
-                return X;
+                ComSharedUpdateFile com = default(ComSharedUpdateFile);
+                com.FileName = GConvert.StringToObject<string>(fieldList[0]);
+                return com;
             }
             else
             {
@@ -482,14 +482,14 @@ namespace GServer
         /// </summary>
         public IGCommand FillCommand(Dictionary<string, string> dic)
         {
-            ComSharedUpdateFile X = default(ComSharedUpdateFile);
+            ComSharedUpdateFile com = default(ComSharedUpdateFile);
             if (((dic.Count > 0) 
                         && dic.ContainsKey("FileName".ToLower())))
             {
-                X.FileName = GConvert.StringToObject<string>(dic["FileName".ToLower()]);
+                com.FileName = GConvert.StringToObject<string>(dic["FileName".ToLower()]);
             }
 
-            return X;
+            return com;
         }
 
         /// <summary>
@@ -502,9 +502,9 @@ namespace GServer
             {
                 if ((onCommand != null))
                 {
-                    ComSharedUpdateFile Commandsegs = Decode(data);
-                    Commandsegs.cl = client;
-                    onCommand(Commandsegs);
+                    ComSharedUpdateFile com = Decode(data);
+                    com.cl = client;
+                    onCommand(com);
                 }
             }
 
@@ -619,12 +619,12 @@ namespace GServer
         /// </summary>
         public byte[] Build()
         {
-            using (GBufferWriter Data = new GBufferWriter())
+            using (GBufferWriter writer = new GBufferWriter())
             {
-                Data.Write(CommandID);
-                Data.WriteOptimized(CommandToID);
-                Data.WriteOptimized(FileName);
-                return Data.ToArray();
+                writer.Write(CommandID);
+                writer.WriteOptimized(CommandToID);
+                writer.WriteOptimized(FileName);
+                return writer.ToArray();
             }
         }
 
@@ -670,16 +670,16 @@ namespace GServer
                 return ret;
             }
 
-            using (GBufferReader Data = new GBufferReader(data))
+            using (GBufferReader reader = new GBufferReader(data))
             {
                 // Skips the command id written by Build.
-                Data.ReadUIN();
-				ComSharedUpdateFile Commandsegs = new ComSharedUpdateFile();
-				Commandsegs.cl = null;
-                Commandsegs.CommandToID = Data.ReadOptimizedUIN();
-                Commandsegs.FileName = Data.ReadOptimizedString();
+                reader.ReadUIN();
+				ComSharedUpdateFile ret = new ComSharedUpdateFile();
+				ret.cl = null;
+                ret.CommandToID = reader.ReadOptimizedUIN();
+                ret.FileName = reader.ReadOptimizedString();
 
-                return Commandsegs;
+                return ret;
             }
         }
     }

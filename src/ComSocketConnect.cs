@@ -82,9 +82,9 @@ namespace GServer
         {
             if ((fieldList.Length >= 1))
             {
-                ComSocketConnect X = default(ComSocketConnect);
-                X.ConnectionID = GConvert.StringToObject<UIN>(fieldList[0]);
-                return X;
+                ComSocketConnect com = default(ComSocketConnect);
+                com.ConnectionID = GConvert.StringToObject<UIN>(fieldList[0]);
+                return com;
             }
             else
             {
@@ -97,14 +97,14 @@ namespace GServer
         /// </summary>
         public IGCommand FillCommand(Dictionary<string, string> dic)
         {
-            ComSocketConnect X = default(ComSocketConnect);
+            ComSocketConnect com = default(ComSocketConnect);
             if (((dic.Count > 0) 
                         && dic.ContainsKey("ConnectionID".ToLower())))
             {
-                X.ConnectionID = GConvert.StringToObject<UIN>(dic["ConnectionID".ToLower()]);
+                com.ConnectionID = GConvert.StringToObject<UIN>(dic["ConnectionID".ToLower()]);
             }
 
-            return X;
+            return com;
         }
 
         public void Execute(IGConnection client, byte[] data)
@@ -113,9 +113,9 @@ namespace GServer
             {
                 if ((onCommand != null))
                 {
-                    ComSocketConnect Commandsegs = Decode(data);
-                    Commandsegs.cl = client;
-                    onCommand(Commandsegs);
+                    ComSocketConnect com = Decode(data);
+                    com.cl = client;
+                    onCommand(com);
                 }
             }
 
@@ -230,12 +230,12 @@ namespace GServer
         /// </summary>
         public byte[] Build()
         {
-            using (GBufferWriter Data = new GBufferWriter())
+            using (GBufferWriter writer = new GBufferWriter())
             {
-                Data.Write(CommandID);
-                Data.WriteOptimized(CommandToID);
-                Data.WriteOptimized(ConnectionID);
-                return Data.ToArray();
+                writer.Write(CommandID);
+                writer.WriteOptimized(CommandToID);
+                writer.WriteOptimized(ConnectionID);
+                return writer.ToArray();
             }
         }
 
@@ -281,15 +281,15 @@ namespace GServer
                 return ret;
             }
 
-            using (GBufferReader Data = new GBufferReader(data))
+            using (GBufferReader reader = new GBufferReader(data))
             {
-                Data.ReadUIN();
-				ComSocketConnect Commandsegs = new ComSocketConnect();
-				Commandsegs.cl = null;
-                Commandsegs.CommandToID = Data.ReadOptimizedUIN();
-                Commandsegs.ConnectionID = Data.ReadOptimizedUIN();
+                reader.ReadUIN();
+				ComSocketConnect ret = new ComSocketConnect();
+				ret.cl = null;
+                ret.CommandToID = reader.ReadOptimizedUIN();
+                ret.ConnectionID = reader.ReadOptimizedUIN();
 
-                return Commandsegs;
+                return ret;
             }
         }
     }

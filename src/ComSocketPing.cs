@@ -86,9 +86,9 @@ namespace GServer
         {
             if ((fieldList.Length >= 1))
             {
-                ComSocketPing X = default(ComSocketPing);
-                X.Ping = GConvert.StringToObject<int>(fieldList[0]);
-                return X;
+                ComSocketPing com = default(ComSocketPing);
+                com.Ping = GConvert.StringToObject<int>(fieldList[0]);
+                return com;
             }
             else
             {
@@ -101,14 +101,14 @@ namespace GServer
         /// </summary>
         public IGCommand FillCommand(Dictionary<string, string> dic)
         {
-            ComSocketPing X = default(ComSocketPing);
+            ComSocketPing com = default(ComSocketPing);
             if (((dic.Count > 0) 
                         && dic.ContainsKey("Ping".ToLower())))
             {
-                X.Ping = GConvert.StringToObject<int>(dic["Ping".ToLower()]);
+                com.Ping = GConvert.StringToObject<int>(dic["Ping".ToLower()]);
             }
 
-            return X;
+            return com;
         }
 
         public void Execute(IGConnection client, byte[] data)
@@ -117,9 +117,9 @@ namespace GServer
             {
                 if ((onCommand != null))
                 {
-                    ComSocketPing Commandsegs = Decode(data);
-                    Commandsegs.cl = client;
-                    onCommand(Commandsegs);
+                    ComSocketPing com = Decode(data);
+                    com.cl = client;
+                    onCommand(com);
                 }
             }
 
@@ -234,12 +234,12 @@ namespace GServer
         /// </summary>
         public byte[] Build()
         {
-            using (GBufferWriter Data = new GBufferWriter())
+            using (GBufferWriter writer = new GBufferWriter())
             {
-                Data.Write(CommandID);
-                Data.WriteOptimized(CommandToID);
-                Data.WriteOptimized(Ping);
-                return Data.ToArray();
+                writer.Write(CommandID);
+                writer.WriteOptimized(CommandToID);
+                writer.WriteOptimized(Ping);
+                return writer.ToArray();
             }
         }
 
@@ -286,17 +286,17 @@ namespace GServer
                 return ret;
             }
 
-            using (GBufferReader Data = new GBufferReader(data))
+            using (GBufferReader reader = new GBufferReader(data))
             {
-                Data.ReadUIN();
-				ComSocketPing Commandsegs = new ComSocketPing();
-				Commandsegs.cl = null;
-                Commandsegs.CommandToID = Data.ReadOptimizedUIN();
+                reader.ReadUIN();
+				ComSocketPing ret = new ComSocketPing();
+				ret.cl = null;
+                ret.CommandToID = reader.ReadOptimizedUIN();
                 // Must match WriteOptimized(int) in Build. A plain Int32 read would misalign the
                 // buffer.
-                Commandsegs.Ping = Data.ReadOptimizedInt32();
+                ret.Ping = reader.ReadOptimizedInt32();
 
-                return Commandsegs;
+                return ret;
             }
         }
     }
