@@ -890,7 +890,7 @@ namespace GServer
                     {
                         GCommands.OnCommandList[dmid] = new List<GModuleCommandItem>();
                     }
-                    GCommands.OnCommandList[dmid].Add(new GModuleCommandItem() { CommandID=this.CommandID, CommandEvent = (object)e});
+                    GCommands.OnCommandList[dmid].Add(new GModuleCommandItem() { CommandID=this.CommandID, CommandEvent = e});
                     onCommand += (_ComSharedGetFileEvent)(object)e;
                 }
             }

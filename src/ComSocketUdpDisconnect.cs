@@ -225,7 +225,7 @@ namespace GServer
 
 					GCommands.OnCommandList[dmid].Add(new GModuleCommandItem{
 						CommandID = CommandID,
-						CommandEvent = (object)e
+						CommandEvent = e
 					});
 					onCommand += (_ComSocketUdpDisconnectEvent)(object)e;
 				}
@@ -302,22 +302,22 @@ namespace GServer
 		{
 			if (GWebSocketProtocol.IsWebSocketProtocolData(data)) {
 				string datastring = System.Text.Encoding.UTF8.GetString(data);
-				ComSocketUdpDisconnect Receive = new ComSocketUdpDisconnect();
+				ComSocketUdpDisconnect c = new ComSocketUdpDisconnect();
 				// The first value is the command ID, which is skipped because the type is already
 				// known.
 				GWebSocketProtocol.GetNextValue(ref datastring);
-				Receive.CommandToID = (UIN)GWebSocketProtocol.GetNextValue(ref datastring);
-				Receive.Address = GWebSocketProtocol.GetNextValue(ref datastring);
+				c.CommandToID = (UIN)GWebSocketProtocol.GetNextValue(ref datastring);
+				c.Address = GWebSocketProtocol.GetNextValue(ref datastring);
 				// A port that is not a valid integer throws FormatException, which Execute catches
 				// and logs.
-				Receive.Port = Convert.ToInt32(GWebSocketProtocol.GetNextValue(ref datastring));
-				return Receive;
+				c.Port = Convert.ToInt32(GWebSocketProtocol.GetNextValue(ref datastring));
+				return c;
 			}
 			else {
 				using(GBufferReader r = new GBufferReader(data))
 				{
 					// コマンドID
-					UIN id = r.ReadUIN();
+					r.ReadUIN();
 		
 					// cl stays null until Execute sets it to the receiving connection.
 					ComSocketUdpDisconnect c = new ComSocketUdpDisconnect();

@@ -445,7 +445,6 @@ namespace GServer
         {
             UIN id = objID + comID;
             removeObjectRequest(objID, id);
-            removeObjectRequest(objID, id);
             if (ComList.ContainsKey(id))
             {
                 ComList[id].RemoveEvent<T>(comEvent);

@@ -56,13 +56,11 @@ namespace GServer {
             int k2 = (int)(l2 / c2);
             byte[] b1 = BitConverter.GetBytes(k1).Reverse().ToArray();
             byte[] b2 = BitConverter.GetBytes(k2).Reverse().ToArray();
-            byte[] b3 = secKey3;
-            byte[] b4 = new byte[b1.Length + b2.Length + b3.Length];
+            byte[] b4 = new byte[b1.Length + b2.Length + secKey3.Length];
             Array.Copy(b1, 0, b4, 0, b1.Length);
             Array.Copy(b2, 0, b4, b1.Length, b2.Length);
-            Array.Copy(b3, 0, b4, b1.Length + b2.Length, b3.Length);
-            byte[] b5 = MD5.Create().ComputeHash(b4);
-            return b5;
+            Array.Copy(secKey3, 0, b4, b1.Length + b2.Length, secKey3.Length);
+            return MD5.Create().ComputeHash(b4);
         }
         private static ProtocolType checkProtocol(byte[] data) {
             string txt = Encoding.ASCII.GetString(data);
@@ -207,7 +205,6 @@ namespace GServer {
                 if (data.Length > 0 && (data[0] & 0x80) != 0 && !unmask(ref data)) {
                     return false;
                 }
-                string sz1 = Encoding.ASCII.GetString(data);
                 int i1 = GetFirstIndex(data);
                 int i2 = i1 > -1 ? GetLastIndex(data, i1 + 2) : -1;
 
