@@ -94,19 +94,19 @@ namespace GServer
         protected internal Int32 Read7BitEncodedInt32(String fieldName)
         {
             Int32 result = 0;
-            Int32 num = 0;
+            Int32 shift = 0;
             Byte b;
             do
             {
                 // After five bytes (shift 35) the value cannot fit 32 bits, so a sixth
                 // continuation byte is treated as malformed input.
-                if (num == 35)
+                if (shift == 35)
                 {
                     throw new FormatException("Format_Bad7BitInt32");
                 }
                 b = this.ReadByte();
-                result |= ((Int32)(b & 127)) << num;
-                num += 7;
+                result |= ((Int32)(b & 127)) << shift;
+                shift += 7;
             } while ((b & 128) != 0);
             return result;
         }
@@ -114,17 +114,17 @@ namespace GServer
         protected internal UInt32 Read7BitEncodedUInt32(String fieldName)
         {
             UInt32 result = 0;
-            Int32 num = 0;
+            Int32 shift = 0;
             Byte b;
             do
             {
-                if (num == 35)
+                if (shift == 35)
                 {
                     throw new FormatException("Format_Bad7BitInt32");
                 }
                 b = this.ReadByte();
-                result |= ((UInt32)(b & 127)) << num;
-                num += 7;
+                result |= ((UInt32)(b & 127)) << shift;
+                shift += 7;
             } while ((b & 128) != 0);
             return result;
         }
@@ -136,13 +136,13 @@ namespace GServer
         protected internal Int64 Read7BitEncodedInt64(String fieldName)
         {
             Int64 result = 0;
-            Int32 num = 0;
+            Int32 shift = 0;
             Byte b;
             do
             {
                 b = this.ReadByte();
-                result |= ((Int64)(b & 127)) << num;
-                num += 7;
+                result |= ((Int64)(b & 127)) << shift;
+                shift += 7;
             } while ((b & 128) != 0);
             return result;
         }
@@ -150,13 +150,13 @@ namespace GServer
         protected internal UInt64 Read7BitEncodedUInt64(String fieldName)
         {
             Int64 result = 0;
-            Int32 num = 0;
+            Int32 shift = 0;
             Byte b;
             do
             {
                 b = this.ReadByte();
-                result |= ((Int64)(b & 127)) << num;
-                num += 7;
+                result |= ((Int64)(b & 127)) << shift;
+                shift += 7;
             } while ((b & 128) != 0);
             // Reinterprets the signed bits as unsigned without range checks, so large values
             // survive the round trip.

@@ -174,46 +174,46 @@ namespace GServer
         /// </summary>
         protected void Write7BitEncodedInt32(Int32 value)
         {
-            uint num = (uint)value;
-            while (num >= 0x80)
+            uint rest = (uint)value;
+            while (rest >= 0x80)
             {
-                Write((byte)(num | 0x80));
-                num = num >> 7;
+                Write((byte)(rest | 0x80));
+                rest = rest >> 7;
             }
-            Write((byte)num);
+            Write((byte)rest);
         }
         protected void Write7BitEncodedUInt32(UInt32 value)
         {
-            uint num = value;
-            while (num >= 0x80)
+            uint rest = value;
+            while (rest >= 0x80)
             {
-                Write((byte)(num | 0x80));
-                num = num >> 7;
+                Write((byte)(rest | 0x80));
+                rest = rest >> 7;
             }
-            Write((byte)num);
+            Write((byte)rest);
         }
         /// <summary>
         /// Negative values reinterpret as ulong and always take 10 bytes.
         /// </summary>
         protected void Write7BitEncodedInt64(Int64 value)
         {
-            ulong num = (ulong)value;
-            while (num >= 0x80)
+            ulong rest = (ulong)value;
+            while (rest >= 0x80)
             {
-                Write((byte)(num | 0x80));
-                num = num >> 7;
+                Write((byte)(rest | 0x80));
+                rest = rest >> 7;
             }
-            Write((byte)num);
+            Write((byte)rest);
         }
         protected void Write7BitEncodedUInt64(UInt64 value)
         {
-            ulong num = value;
-            while (num >= 0x80)
+            ulong rest = value;
+            while (rest >= 0x80)
             {
-                Write((byte)(num | 0x80));
-                num = num >> 7;
+                Write((byte)(rest | 0x80));
+                rest = rest >> 7;
             }
-            Write((byte)num);
+            Write((byte)rest);
         }
         /// <summary>
         /// The raw IEEE bits are encoded, and the exponent sits in the high bits. So 0.0f takes 1
@@ -221,26 +221,26 @@ namespace GServer
         /// </summary>
         protected void Write7BitEncodedFloat(float value)
         {
-            uint num = BitConverter.ToUInt32(BitConverter.GetBytes(value), 0);
-            while (num >= 0x80)
+            uint rest = BitConverter.ToUInt32(BitConverter.GetBytes(value), 0);
+            while (rest >= 0x80)
             {
-                Write((byte)(num | 0x80));
-                num = num >> 7;
+                Write((byte)(rest | 0x80));
+                rest = rest >> 7;
             }
-            Write((byte)num);
+            Write((byte)rest);
         }
         /// <summary>
         /// Same as the float form over 64 bits: up to 10 bytes for most non-zero values.
         /// </summary>
         protected void Write7BitEncodedDouble(double value)
         {
-            UInt64 num = (UInt64)BitConverter.DoubleToInt64Bits(value);
-            while (num >= 0x80)
+            UInt64 rest = (UInt64)BitConverter.DoubleToInt64Bits(value);
+            while (rest >= 0x80)
             {
-                Write((byte)(num | 0x80));
-                num = num >> 7;
+                Write((byte)(rest | 0x80));
+                rest = rest >> 7;
             }
-            Write((byte)num);
+            Write((byte)rest);
         }
         
         
