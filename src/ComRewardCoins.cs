@@ -364,18 +364,18 @@ namespace GServer
 		{
 			if(GWebSocketProtocol.IsWebSocketProtocolData(data))
 			{
-				string readSocket = System.Text.Encoding.UTF8.GetString(data);
+				string text = System.Text.Encoding.UTF8.GetString(data);
 				ComRewardCoins com = new ComRewardCoins();
 
 				// The first value is the command ID, which is read and dropped because this type
 				// already fixes it.
-				GWebSocketProtocol.GetNextValue(ref readSocket);
-				com.CommandToID = (UIN)GWebSocketProtocol.GetNextValue(ref readSocket);
+				GWebSocketProtocol.GetNextValue(ref text);
+				com.CommandToID = (UIN)GWebSocketProtocol.GetNextValue(ref text);
 
-				com.PlayerId = GWebSocketProtocol.GetNextValue(ref readSocket);
+				com.PlayerId = GWebSocketProtocol.GetNextValue(ref text);
 				// Convert.ToInt32 throws on text that is not a number or is out of Int32 range;
 				// Execute catches and logs that.
-				com.CoinsCount = Convert.ToInt32(GWebSocketProtocol.GetNextValue(ref readSocket));
+				com.CoinsCount = Convert.ToInt32(GWebSocketProtocol.GetNextValue(ref text));
 				return com;
 			}
 			using (GBufferReader reader = new GBufferReader(data))

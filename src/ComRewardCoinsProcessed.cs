@@ -323,16 +323,16 @@ namespace GServer
 		{
 			if(GWebSocketProtocol.IsWebSocketProtocolData(data))
 			{
-				string readSocket = System.Text.Encoding.UTF8.GetString(data);
+				string text = System.Text.Encoding.UTF8.GetString(data);
 				ComRewardCoinsProcessed com = new ComRewardCoinsProcessed();
 
 				// The command ID value is skipped; the next value is the target ID.
-				GWebSocketProtocol.GetNextValue(ref readSocket);
-				com.CommandToID = (UIN)GWebSocketProtocol.GetNextValue(ref readSocket);
+				GWebSocketProtocol.GetNextValue(ref text);
+				com.CommandToID = (UIN)GWebSocketProtocol.GetNextValue(ref text);
 
 				// Convert.ToBoolean accepts only "True" or "False" in any letter case and throws
 				// on other text.
-				com.Status = Convert.ToBoolean(GWebSocketProtocol.GetNextValue(ref readSocket));
+				com.Status = Convert.ToBoolean(GWebSocketProtocol.GetNextValue(ref text));
 				return com;
 			}
 			using (GBufferReader reader = new GBufferReader(data))

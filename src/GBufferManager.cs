@@ -54,12 +54,12 @@ namespace GServer
         {
             lock (buffLocker)
             {
-                List<string> listl = new List<string>();
+                List<string> list = new List<string>();
                 foreach (KeyValuePair<int, Queue<byte[]>> kv in buffList)
                 {
-                    listl.Add(kv.Key.ToString() + " ( " + kv.Value.Count.ToString() +" )");
+                    list.Add(kv.Key.ToString() + " ( " + kv.Value.Count.ToString() +" )");
                 }
-                return listl;
+                return list;
             }
         }
     }

@@ -1172,9 +1172,9 @@ namespace GServer
         {
             if ((data != null) && (data.Length >= 16))
             {
-                Byte[] uinarr = new byte[16];
-                Buffer.BlockCopy(data, 0, uinarr, 0, 16);
-                return new Guid(uinarr);
+                Byte[] guidarr = new byte[16];
+                Buffer.BlockCopy(data, 0, guidarr, 0, 16);
+                return new Guid(guidarr);
             }
             return Guid.Empty;
         }
@@ -1183,9 +1183,9 @@ namespace GServer
         {
             if ((data != null) && (data.Length - pos >= 16))
             {
-                Byte[] uinarr = new byte[16];
-                Buffer.BlockCopy(data, pos, uinarr, 0, 16);
-                return new Guid(uinarr);
+                Byte[] guidarr = new byte[16];
+                Buffer.BlockCopy(data, pos, guidarr, 0, 16);
+                return new Guid(guidarr);
             }
             return Guid.Empty;
 

@@ -27,9 +27,9 @@ namespace GServer
             // which is usually the line number of the throwing frame.
             if (ee.StackTrace.IndexOf(Environment.NewLine) > -1)
             {
-                string xx = ee.StackTrace.Substring(ee.StackTrace.IndexOf(Environment.NewLine));
-                if (xx.LastIndexOf(":") > -1)
-                    err += xx.Substring(xx.LastIndexOf(":"));
+                string trace = ee.StackTrace.Substring(ee.StackTrace.IndexOf(Environment.NewLine));
+                if (trace.LastIndexOf(":") > -1)
+                    err += trace.Substring(trace.LastIndexOf(":"));
             }
             
             if (OnError != null)
