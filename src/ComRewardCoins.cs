@@ -303,7 +303,6 @@ namespace GServer
 
 		public void RemoveEvent<T>(UIN dmid, T e)
 		{
-			_ComRewardCoinsEvent ee = e as _ComRewardCoinsEvent;
 		}
 
 		#endregion

@@ -274,7 +274,6 @@ namespace GServer
 
 		public void RemoveEvent<T>(UIN dmid, T e)
 		{
-			_ComRewardCoinsProcessedEvent ee = e as _ComRewardCoinsProcessedEvent;
 		}
 
 		#endregion

@@ -331,7 +331,6 @@ namespace GServer
 
         public void RemoveEvent<T>(UIN dmid, T e)
         {
-            var et = e as _ComSocketDisconnectEvent;
         }
 
         /// <summary>

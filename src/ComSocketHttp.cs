@@ -177,7 +177,6 @@ namespace GServer
 		
 		public void RemoveEvent<T>(UIN dmid, T e)
 		{
-			_ComSocketHttpConnectEvent ce = e as _ComSocketHttpConnectEvent;
 		}
 		
 		public byte[] Build()
@@ -425,7 +424,6 @@ namespace GServer
 		
 		public void RemoveEvent<T>(UIN dmid, T e)
 		{
-			_ComSocketHttpPingEvent ce = e as _ComSocketHttpPingEvent;
 		}
 		
 		public byte[] Build()
@@ -673,7 +671,6 @@ namespace GServer
 		
 		public void RemoveEvent<T>(UIN dmid, T e)
 		{
-			_ComSocketHttpCloseEvent ce = e as _ComSocketHttpCloseEvent;
 		}
 		
 		public byte[] Build()

@@ -108,7 +108,7 @@ namespace GServer
 				onCommand += (_ComSocketHttpPostEvent)(object)e;
 			}
 		}
-		public void RemoveEvent<T>(UIN dmid, T e) { _ComSocketHttpPostEvent ev = e as _ComSocketHttpPostEvent; }
+		public void RemoveEvent<T>(UIN dmid, T e) { }
 		
 		#region build
 		public byte[] Build()//Построить команду
@@ -276,7 +276,7 @@ namespace GServer
 				onCommand += (_ComSocketHttpErrorEvent)(object)e;
 			}
 		}
-		public void RemoveEvent<T>(UIN dmid, T e) { _ComSocketHttpErrorEvent ev = e as _ComSocketHttpErrorEvent; }
+		public void RemoveEvent<T>(UIN dmid, T e) { }
 		
 		#region build
 		public byte[] Build()//Построить команду
@@ -412,7 +412,7 @@ namespace GServer
 				onCommand += (_ComSocketHttpAnswerEvent)(object)e;
 			}
 		}
-		public void RemoveEvent<T>(UIN dmid, T e) { _ComSocketHttpAnswerEvent ev = e as _ComSocketHttpAnswerEvent; }
+		public void RemoveEvent<T>(UIN dmid, T e) { }
 		
 		#region build
 		public byte[] Build()//Построить команду

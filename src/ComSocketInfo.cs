@@ -339,7 +339,6 @@ namespace GServer
 
         public void RemoveEvent<T>(UIN dmid, T e)
         {
-            var et = e as _ComSocketInfoEvent;
         }
 
         /// <summary>

@@ -345,7 +345,6 @@ namespace GServer
 
         public void RemoveEvent<T>(UIN dmid, T e)
         {
-            var et = e as _ComSocketUDPLiveEvent;
         }
 
         /// <summary>
